@@ -1502,3 +1502,33 @@ namespace NinjaTrader.Indicator {
 
     }
 }
+
+#region Generated code
+// This namespace holds all indicators and is required. Do not change it.
+namespace NinjaTrader.Indicator {
+	public partial class Indicator : IndicatorBase
+	{
+		private List<MarketDeltaMini> cacheMarketDeltaMini = new List<MarketDeltaMini>();
+
+		/// <summary>
+		/// The MarketDeltaMini for these counts on this indicator's bars, created once and fed the
+		/// same events as this indicator, before it.
+		/// </summary>
+		public MarketDeltaMini MarketDeltaMini(int askIncCount, int bidDecCount)
+		{
+			foreach (MarketDeltaMini cached in cacheMarketDeltaMini)
+			{
+				if (cached.AskIncCount == askIncCount && cached.BidDecCount == bidDecCount)
+					return cached;
+			}
+
+			MarketDeltaMini indicator = new MarketDeltaMini();
+			indicator.AskIncCount = askIncCount;
+			indicator.BidDecCount = bidDecCount;
+			AddChild(indicator);
+			cacheMarketDeltaMini.Add(indicator);
+			return indicator;
+		}
+	}
+}
+#endregion
