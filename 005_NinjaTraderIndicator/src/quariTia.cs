@@ -397,7 +397,7 @@ namespace NinjaTrader.Indicator
                                     if (z <= 0)
                                         break;
                                     if (alerted[vaps.Count - 1 - z] != CurrentBar)
-                                        if (crossTest(vaps[vaps.Count - 1 - z].maxVolPrice))
+                                        if (crossTest(vaps[z].maxVolPrice))
                                         {
                                             alerted[vaps.Count - 1 - z] = CurrentBar;
                                             PlaySound(NinjaTrader.Cbi.Core.InstallDir + @"sounds\" + _alertSound);

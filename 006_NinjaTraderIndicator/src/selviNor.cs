@@ -272,6 +272,7 @@ namespace NinjaTrader.Indicator
             // series only drives the crossing alert.
             if (BarsInProgress == 1) {
                 AddVolume(liveProfile, liveStats, Time[0], Close[0], Volume[0], false);
+                alertPrice = liveStats.maxPrice;
 
                 if (alertPrice != 0 && VapMax.Count > 0) {
                     VapMax.Set(alertPrice);
