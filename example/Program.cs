@@ -101,6 +101,7 @@ internal static class Program
 		form.ClientSize = chart.Size;
 		chart.Dock = DockStyle.Fill;
 		form.Controls.Add(chart);
+		form.ActiveControl = chart.ChartPanel;
 		form.FormClosed += delegate { host.Remove(indicator); };
 		Application.Run(form);
 		return 0;
