@@ -135,7 +135,7 @@ public class TordaVelTests
 		// Type, value, the last bar start that keeps the 10:00 zone, the first that drops it.
 		string[][] cases =
 		{
-			new[] { "Seconds", "90", "10:00:10", "10:01:10" },
+			new[] { "Seconds", "150", "10:01:10", "10:02:10" },
 			new[] { "Minutes", "2", "10:01:10", "10:02:10" },
 			new[] { "Hours", "1", "10:59:10", "11:00:10" },
 			new[] { "Days", "1", "2026-12-15 09:59:10", "2026-12-15 10:00:10" },
