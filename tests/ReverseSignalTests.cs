@@ -56,7 +56,7 @@ public class ReverseSignalTests
 	}
 
 	[Fact]
-	public void Job8_BlockBounce_StoredBlockLevel_LowWithinTheWallWithAnImbalance_AllSound_ExpiresAfterTimeout()
+	public void Job8_BlockBounce_StoredBlockLevel_LowWithinBlockWallWithAnImbalance_AllSound_ExpiresAfterBlockTimeout()
 	{
 		minonorReverseSignal sig = new minonorReverseSignal { BlockLongSound = "block.wav", AllLongSound = "all.wav" };
 		using (Run run = new Run())
@@ -65,13 +65,17 @@ public class ReverseSignalTests
 			run.Trade("09:57:30", 101).Trade("09:58:30", 101).Live().Level("09:58:40", 101, 1, 0);
 			// 10:00 bar closes at 100 on a 25-lot: a block level.
 			run.Level("09:59:10", 100.5, 0, 1).Level("09:59:20", 100, 0, 25);
-			// 10:01 bar: low at 100, bids rising, and 9 bought at 100.5 over 2 sold at 100.25.
-			run.Level("10:00:10", 100, 1, 0).Level("10:00:20", 100.25, 2, 1).Level("10:00:30", 100.5, 3, 9);
+			// 10:01 bar: low at 100.25, one tick (BlockWall) above the level, bids rising, and 9 bought
+			// at 100.75 over 2 sold at 100.5.
+			run.Level("10:00:10", 100.25, 1, 0).Level("10:00:20", 100.5, 2, 1).Level("10:00:30", 100.75, 3, 9);
 			Assert.Equal(1, sig.BlockBounce[0]);
 			Assert.Equal(1, Sounds(run, "block.wav"));
 			Assert.Equal(1, Sounds(run, "all.wav"));
-			// The same bar a day and a minute later: the level has expired.
-			run.Level("2026-12-15 10:00:10", 100, 1, 0).Level("2026-12-15 10:00:20", 100.25, 2, 1).Level("2026-12-15 10:00:30", 100.5, 3, 9);
+			// The same two ticks higher: outside the wall.
+			run.Level("10:01:10", 100.5, 1, 0).Level("10:01:20", 100.75, 2, 1).Level("10:01:30", 101, 3, 9);
+			Assert.Equal(0, sig.BlockBounce[0]);
+			// The first pattern a day later: the level has expired.
+			run.Level("2026-12-15 10:00:10", 100.25, 1, 0).Level("2026-12-15 10:00:20", 100.5, 2, 1).Level("2026-12-15 10:00:30", 100.75, 3, 9);
 			Assert.Equal(0, sig.BlockBounce[0]);
 			Assert.Equal(1, Sounds(run, "block.wav"));
 			Assert.DoesNotContain("Error", run.Output);

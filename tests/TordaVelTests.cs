@@ -80,8 +80,7 @@ public class TordaVelTests
 			Assert.Equal(new[] { 100.0 }, tv.buyIStack[3]);
 			Assert.True(GreenAtRightEdge(run, 100));
 			run.Level("10:01:10", 101, 1, 0).Level("10:01:20", 100, 1, 0);
-			Assert.Contains("PlaySound: ", run.Output);
-			Assert.Contains("stack.wav", run.Output);
+			Assert.Single(run.Output.Split('\n').Where(l => l.StartsWith("PlaySound: ") && l.Contains("stack.wav")));
 			Assert.DoesNotContain("Error", run.Output);
 		}
 	}
