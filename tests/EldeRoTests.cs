@@ -134,4 +134,20 @@ public class EldeRoTests
 			Assert.DoesNotContain("Error", run.Output);
 		}
 	}
+
+	[Fact]
+	public void ValueArea_OneRowAlonePastTheLevelIsBothLowAndHigh()
+	{
+		using (Run run = new Run())
+		{
+			run.Add(new eldeRo());
+			run.Trade("10:00:30", 100).Trade("10:01:00", 100);
+			// The zone's lowest row, 99, holds 21 of its 25 lots: more than 70 % alone.
+			run.Trade("10:01:30", 100.25).Trade("10:02:00", 100.5);
+			run.Trade("10:02:30", 100.75).Trade("10:03:00", 101);
+			run.Trade("10:04:30", 99, 20).Trade("10:05:00", 99).Trade("10:05:30", 99);
+			Rectangle(run, "VAPzone");
+			Assert.DoesNotContain("VA:", run.Output);
+		}
+	}
 }

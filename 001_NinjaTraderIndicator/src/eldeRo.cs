@@ -406,8 +406,9 @@ namespace NinjaTrader.Indicator
 				}
 	
 				// After the break, k is the row that crossed pcent, and the high flag goes on the
-				// row before it. Without a break it goes on the last row.
-				vapInfo.vapItem.Values[k-1].high = true;
+				// row before it. Without a break it goes on the last row. When the first row alone
+				// crosses pcent (k is 0), it takes the high flag too.
+				vapInfo.vapItem.Values[Math.Max(1, k)-1].high = true;
 			}
 			catch(Exception fault)
 			{
