@@ -48,7 +48,6 @@ namespace NinjaTrader.Data
 	{
 		public MarketDataEventArgs Ask;
 		public MarketDataEventArgs Bid;
-		public MarketDataEventArgs Last;
 	}
 
 	public class Bar
@@ -170,11 +169,6 @@ namespace NinjaTrader.Data
 					throw new ArgumentOutOfRangeException("barsAgo", "bar " + index + " of " + bars().Count);
 				return field(bars().Get(index));
 			}
-		}
-
-		public int Count
-		{
-			get { return bars().Count; }
 		}
 	}
 

@@ -52,7 +52,6 @@ namespace NinjaTrader.Indicator
 			seq++;
 			if (e.MarketDataType == MarketDataType.Ask) quotes.Ask = e;
 			if (e.MarketDataType == MarketDataType.Bid) quotes.Bid = e;
-			if (e.MarketDataType == MarketDataType.Last) quotes.Last = e;
 			e.MarketData = quotes;
 			current = e;
 			foreach (IndicatorBase indicator in Indicators.ToArray())
