@@ -374,7 +374,7 @@ namespace NinjaTrader.Gui.Chart
 					area.Max = Math.Max(area.Max, v);
 				}
 			if (area.Min > area.Max) { area.Min = 0; area.Max = 1; }
-			double pad = Math.Max((area.Max - area.Min) * 0.05, 0.5);
+			double pad = area.Max > area.Min ? (area.Max - area.Min) * 0.05 : 0.5;
 			area.Min -= pad;
 			area.Max += pad;
 		}
@@ -442,10 +442,14 @@ namespace NinjaTrader.Gui.Chart
 				if (chartObject.HitTest(this, e.Location)) selected = chartObject;
 		}
 
-		/// <summary>A drag with the rectangle tool inserts the rectangle, and the cursor returns to the arrow.</summary>
+		/// <summary>
+		/// A drag with the rectangle tool inserts the rectangle, and the cursor returns to the arrow;
+		/// a release without a move inserts nothing and leaves the tool armed.
+		/// </summary>
 		private void MouseUpOnPanel(MouseEventArgs e)
 		{
 			if (!rectangleTool || dragStart == null || Bars.Count == 0) return;
+			if (e.Location == dragStart.Value) { dragStart = null; return; }
 			int a = BarIdxByX(dragStart.Value.X), b = BarIdxByX(e.X);
 			double y1 = ValueByY(dragStart.Value.Y), y2 = ValueByY(e.Y);
 			rectangleTool = false;

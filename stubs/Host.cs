@@ -68,6 +68,9 @@ namespace NinjaTrader.Indicator
 			indicator.DoneSeq = seq;
 			foreach (IndicatorBase child in indicator.Children.ToArray())
 				Process(child);
+			// At the switch to real time an indicator that calculates on every tick is first brought
+			// up to the bar still forming.
+			if (!Historical && indicator.Historical && !indicator.CalculateOnBarClose) indicator.UpdateBars(false);
 			if (!Historical) indicator.MarketData(current);
 			if (current.MarketDataType != MarketDataType.Last) return;
 			foreach (Bars bars in indicator.BarsArray)

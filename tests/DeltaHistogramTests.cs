@@ -64,4 +64,19 @@ public class DeltaHistogramTests
 			Assert.Equal(1.5, delta.DeltaUp[0], 6);
 		}
 	}
+
+	[Fact]
+	public void FirstRealTimeTradeOpeningABarCountsInThatBarAlone()
+	{
+		using (Run run = new Run())
+		{
+			minonorOrderFlowDeltaHistogram delta = run.Add(new minonorOrderFlowDeltaHistogram());
+			// Real time starts on the minute: its first trade opens the 10:01 bar.
+			run.Trade("09:58:10", 100).Trade("09:59:10", 100).Live();
+			run.Bid("10:00:05", 100).Ask("10:00:05", 100.25);
+			run.Trade("10:00:10", 100.25, 3000);
+			Assert.Equal(3, delta.DeltaUp[0]);
+			Assert.Equal(0, delta.DeltaUp[1]);
+		}
+	}
 }
