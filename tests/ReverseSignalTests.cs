@@ -111,4 +111,19 @@ public class ReverseSignalTests
 			Assert.DoesNotContain("Error", run.Output);
 		}
 	}
+
+	[Fact]
+	public void SingleShortReadsTheCotPositionOfItsOwnBar()
+	{
+		minonorReverseSignal sig = new minonorReverseSignal { SingleSig = true };
+		using (Run run = new Run())
+		{
+			run.Add(sig);
+			run.Trade("09:57:30", 101).Trade("09:58:30", 101).Live().Level("09:58:40", 101, 1, 0);
+			// 10:00 bar: busiest at its low (CotPos 20); 10:01 bar: like bar D above, CotPos 75, asks rising downward.
+			run.Level("09:59:10", 100, 5, 0).Level("09:59:20", 100.5, 1, 0).Level("09:59:30", 101, 1, 0);
+			run.Level("10:00:10", 101.5, 0, 1).Level("10:00:20", 101.25, 0, 2).Level("10:00:30", 101, 0, 6).Level("10:00:40", 99.75, 1, 0);
+			Assert.Equal(-1, sig.Single[0]);
+		}
+	}
 }

@@ -247,7 +247,7 @@ namespace NinjaTrader.Indicator
 
 	                if (marketDelta.AskInc[0] ||!this.askIncreaseEnabled)
 	                {
-					if(marketDelta.TopBid[0]==0 && 100d - marketDelta.CotPos[1] < singleIncreaseCot)
+					if(marketDelta.TopBid[0]==0 && 100d - marketDelta.CotPos[0] < singleIncreaseCot)
 					{
 						       this.single.Set(-1);
 							   tempCount3++;
