@@ -66,6 +66,23 @@ public class DeltaHistogramTests
 	}
 
 	[Fact]
+	public void FutureLimitsAreInTheHistogramsUnits()
+	{
+		using (Run run = new Run())
+		{
+			minonorOrderFlowDeltaHistogram delta = run.Add(new minonorOrderFlowDeltaHistogram { UpperDeltaLimit = 2, UpperDeltaSound = "Alert4.wav" });
+			run.Trade("09:58:10", 100).Trade("09:59:10", 100).Live();
+			run.Bid("09:59:15", 100).Ask("09:59:15", 100.25);
+			// 1.5 shown is inside the limit of 2; 1000 more makes 2.5, a break.
+			run.Trade("09:59:20", 100.25, 1500);
+			Assert.DoesNotContain("PlaySound", run.Output);
+			run.Trade("09:59:30", 100.25, 1000);
+			Assert.Equal(2.5, delta.Signal[0]);
+			Assert.Contains("PlaySound", run.Output);
+		}
+	}
+
+	[Fact]
 	public void FirstRealTimeTradeOpeningABarCountsInThatBarAlone()
 	{
 		using (Run run = new Run())

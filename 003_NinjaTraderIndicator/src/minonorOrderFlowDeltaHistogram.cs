@@ -348,7 +348,7 @@ namespace NinjaTrader.Indicator
 				return;
 			}
 			// Each limit fires at most once per bar, tracked by the bar index it last fired on.
-			if (num >= (long)(this.UpperDeltaLimit / this.volumeDivisor) && this.upperAlertBar != this.CurrentBar)
+			if ((double)num / (double)this.volumeDivisor >= this.UpperDeltaLimit && this.upperAlertBar != this.CurrentBar)
 			{
 				this.upperAlertBar = this.CurrentBar;
 				if (this.UpperDeltaSound != "Disabled")
@@ -360,7 +360,7 @@ namespace NinjaTrader.Indicator
 					this.Signal.Set((double)num / (double)this.volumeDivisor);
 				}
 			}
-			if (num <= (long)(this.LowerDeltaLimit / this.volumeDivisor) && this.lowerAlertBar != this.CurrentBar)
+			if ((double)num / (double)this.volumeDivisor <= this.LowerDeltaLimit && this.lowerAlertBar != this.CurrentBar)
 			{
 				this.lowerAlertBar = this.CurrentBar;
 				if (this.LowerDeltaSound != "Disabled")
