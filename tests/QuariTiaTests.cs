@@ -11,6 +11,7 @@ public class QuariTiaTests
 	/// Hourly profiles on a 1-minute chart, 09:00 to 15:55, one trade every five minutes. The
 	/// first profile opens when the hourly series reaches its second bar, at 11:00: profiles
 	/// start at bars 24, 36, 48, 60, 72; each has VPOC 102.5 + n and its value area at 102.25 + n.
+	/// Real time from the start, a change is seen on the next trade: profiles start at bars 13 to 73.
 	/// </summary>
 	private static quariTia Hours(Run run, quariTia indicator)
 	{
@@ -72,9 +73,9 @@ public class QuariTiaTests
 	{
 		using (Run run = new Run())
 		{
-			quariTia vap = Hours(run, new quariTia { PeriodTypeVar = "Hour", NumberOfMarkers = 3 });
+			quariTia vap = Hours(run.Live(), new quariTia { PeriodTypeVar = "Hour", NumberOfMarkers = 3 });
 			// A bar that reaches 105.5 touches the VPOC of the 14:00 profile; 104.5 stays naked.
-			run.Live().Trade("15:56:10", 105.5).Trade("15:57:10", 106);
+			run.Trade("15:56:10", 105.5).Trade("15:57:10", 106);
 			Assert.Equal(new[] { 106.5, 105.5, 104.5 }, new[] { vap.Values[0][0], vap.Values[1][0], vap.Values[2][0] });
 			Bitmap bitmap = run.Chart.ToBitmap();
 			Assert.Equal(Color.Brown.ToArgb(), vap.Plots[1].Pen.Color.ToArgb());
@@ -125,9 +126,9 @@ public class QuariTiaTests
 	{
 		using (Run run = new Run())
 		{
-			Hours(run, new quariTia { PeriodTypeVar = "Hour", AlertOnVAPcross = true, AlertOnMarkersPrice = false });
+			Hours(run.Live(), new quariTia { PeriodTypeVar = "Hour", AlertOnVAPcross = true, AlertOnMarkersPrice = false });
 			int history = Sounds(run);
-			run.Live().Trade("15:56:10", 106.75).Trade("15:56:40", 106.75);
+			run.Trade("15:56:10", 106.75).Trade("15:56:40", 106.75);
 			Assert.Equal(history + 1, Sounds(run));
 			run.Trade("15:57:10", 106.25);
 			Assert.Equal(history + 2, Sounds(run));
@@ -140,14 +141,46 @@ public class QuariTiaTests
 		using (Run run = new Run())
 		{
 			// Five profiles: markers show 105.5 (Values[1]) and 104.5 (Values[2]); 103.5 is not shown.
-			quariTia vap = Hours(run, new quariTia { PeriodTypeVar = "Hour", NumberOfMarkers = 3 });
-			run.Live().Trade("15:56:10", 105.25).Trade("15:56:40", 105.25);
+			quariTia vap = Hours(run.Live(), new quariTia { PeriodTypeVar = "Hour", NumberOfMarkers = 3 });
+			int history = Sounds(run);
+			run.Trade("15:56:10", 105.25).Trade("15:56:40", 105.25);
 			Assert.Equal(105.5, vap.Values[1][0]);
-			Assert.Equal(1, Sounds(run));
+			Assert.Equal(history + 1, Sounds(run));
 			run.Trade("15:57:10", 104);
-			Assert.Equal(2, Sounds(run));
+			Assert.Equal(history + 2, Sounds(run));
 			run.Trade("15:58:10", 103.25);
-			Assert.Equal(2, Sounds(run));
+			Assert.Equal(history + 2, Sounds(run));
+		}
+	}
+
+	[Fact]
+	public void RealTimeProfilesOpenOnTheFirstBarAfterTheirPeriodEnded()
+	{
+		using (Run run = new Run())
+		{
+			run.Live().Add(new quariTia { PeriodTypeVar = "Minute", PeriodValue = 60 });
+			// Two trades a bar, bars stamped 09:05 to 12:00: each hour's last bar ends on the hour.
+			for (int h = 9; h < 12; h++)
+				for (int k = 0; k < 12; k++)
+					run.Trade(h + ":" + (k * 5 + 4) + ":20", 100 + k % 3 * 0.25).Trade(h + ":" + (k * 5 + 4) + ":40", 100.25);
+			Bitmap bitmap = run.Chart.ToBitmap();
+			// Zone lines (light blue, under the rows' faint fill): profiles open at 10:05 and 11:05
+			// (bars 12 and 24), not on 11:00, the last bar of the hour.
+			foreach (int bar in new[] { 11, 12, 23, 24 })
+				Assert.Equal(bar % 12 == 0, bitmap.GetPixel(run.Chart.GetXByBarIdx(run.Host.Bars, bar), 3).R < 200);
+			Assert.DoesNotContain("BIP0", run.Output);
+		}
+	}
+
+	[Fact]
+	public void ValueAreaLinesOnlyOnTheLastNumberOfVAProfiles()
+	{
+		using (Run run = new Run())
+		{
+			Hours(run, new quariTia { PeriodTypeVar = "Hour", NumberOfVA = 1 });
+			Bitmap bitmap = run.Chart.ToBitmap();
+			Assert.Equal(Color.DarkOrange.ToArgb(), bitmap.GetPixel(bitmap.Width - 3, run.Chart.GetYByValue(run.Host.Bars, 106.25)).ToArgb());
+			Assert.NotEqual(Color.DarkOrange.ToArgb(), bitmap.GetPixel(bitmap.Width - 3, run.Chart.GetYByValue(run.Host.Bars, 105.25)).ToArgb());
 		}
 	}
 }

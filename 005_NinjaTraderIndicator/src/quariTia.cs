@@ -408,11 +408,12 @@ namespace NinjaTrader.Indicator
                     }
 
                     // On historical data every period change is taken. In real time a change
-                    // counts only once the primary bar's time has reached the period bar's time.
+                    // counts only once the primary bar's time has reached the previous period
+                    // bar's time, as on history.
                     isHistorical = false;
                     if (Historical)
                         isHistorical = true;
-                    else if (Time[0] >= Times[1][0])
+                    else if (CurrentBars[1] > 0 && Time[0] >= Times[1][1])
                         isHistorical = true;
 
                     // A change in the period series' bar index closes the running profile at the
@@ -825,7 +826,7 @@ namespace NinjaTrader.Indicator
                         }
                         // acum counts from 1, so VA lines appear only on the last NumberOfVA
                         // profiles: with 10 profiles and 3 allowed, acum is 8, 9 or 10.
-                        if (_drawVaL && acum > vaps.Count - _numberOfVA - 1)
+                        if (_drawVaL && acum > vaps.Count - _numberOfVA)
                         {
                             if (_drawH && kvp.Value.high)
                             {
