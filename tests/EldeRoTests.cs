@@ -150,4 +150,21 @@ public class EldeRoTests
 			Assert.DoesNotContain("VA:", run.Output);
 		}
 	}
+
+	[Fact]
+	public void LineStyleFillsAValueAreaThatStartsAtTheLowestRow()
+	{
+		using (Run run = new Run())
+		{
+			run.Add(new eldeRo { VapColorAlpha = 255, ValueAreaColorAlpha = 255 });
+			run.Trade("10:00:30", 100).Trade("10:01:00", 100);
+			// The zone's lowest row, 99, holds 6 of its 10 lots: the value area starts there.
+			run.Trade("10:01:30", 100.25).Trade("10:02:00", 100.5);
+			run.Trade("10:02:30", 100.75).Trade("10:03:00", 101);
+			run.Trade("10:04:30", 99, 5).Trade("10:05:00", 99).Trade("10:05:30", 99);
+			Rectangle(run, "VAPzone");
+			Assert.NotEmpty(Pixels(run, Color.OrangeRed));
+			Assert.DoesNotContain("Error", run.Output);
+		}
+	}
 }

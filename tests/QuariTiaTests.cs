@@ -183,4 +183,20 @@ public class QuariTiaTests
 			Assert.NotEqual(Color.DarkOrange.ToArgb(), bitmap.GetPixel(bitmap.Width - 3, run.Chart.GetYByValue(run.Host.Bars, 105.25)).ToArgb());
 		}
 	}
+
+	[Fact]
+	public void LineStyleFillsAValueAreaThatStartsAtTheLowestRow()
+	{
+		using (Run run = new Run())
+		{
+			run.Add(new quariTia { PeriodTypeVar = "Hour", DrawStyle = "Line" });
+			// The 11:00 profile (from bar 24): 100 holds 8 of 12 lots, so the value area is 100 to 100.25.
+			for (int h = 9; h < 12; h++)
+				for (int k = 0; k < 12; k++)
+					run.Trade(h + ":" + (k * 5) + ":30", k < 8 ? 100 : 100.25 + (k - 8) * 0.25);
+			Bitmap bitmap = run.Chart.ToBitmap();
+			Assert.Equal(Color.OrangeRed.ToArgb(), bitmap.GetPixel(run.Chart.GetXByBarIdx(run.Host.Bars, 24) + 2, run.Chart.GetYByValue(run.Host.Bars, 100.125)).ToArgb());
+			Assert.DoesNotContain("Error", run.Output);
+		}
+	}
 }

@@ -183,4 +183,17 @@ public class SelviNorTests
 			Assert.NotEqual(Color.DarkOrange.ToArgb(), picture.GetPixel(picture.Width - 3, Y(run, 100.5)).ToArgb());
 		}
 	}
+
+	[Fact]
+	public void LineStyleFillsAValueAreaThatStartsAtTheTopLevel()
+	{
+		using (Run run = new Run())
+		{
+			// 101 holds 10 of 15 lots; the value area runs from it down to 100.75.
+			Feed(run, new selviNor(), 101, 10, 100.75, 2, 100.5, 1, 100.25, 1, 100, 1, 100, 1);
+			Bitmap picture = run.Chart.ToBitmap();
+			Assert.Equal(Color.OrangeRed.ToArgb(), picture.GetPixel(picture.Width - 3, Y(run, 100.875)).ToArgb());
+			Assert.DoesNotContain("Plot:", run.Output);
+		}
+	}
 }

@@ -682,18 +682,18 @@ namespace NinjaTrader.Indicator
 										vpocY2 = priceY;
 									}
 								}
+								// inVA turns on at the low row and off after the high row.
+								// vaPath therefore holds only the outline segments between
+								// them.
+								if (info.Value.low)
+								{
+									inVA = true;
+								}
 								// prevX and prevY are 0 until the first row has been seen, so
 								// segments start from the second row.
 								if (prevX != 0 && prevY != 0)
 								{
 									path.AddLine(prevX, prevY, profileX, priceY);
-									// inVA turns on at the low row and off after the high row.
-									// vaPath therefore holds only the outline segments between
-									// them.
-									if (info.Value.low)
-									{
-										inVA = true;
-									}
 									if (inVA)
 									{
 										vaPath.AddLine(prevX, prevY, profileX, priceY);

@@ -816,10 +816,10 @@ namespace NinjaTrader.Indicator
                             // ep and sp hold the previous row's tip. Consecutive tips are joined
                             // into the outline, and the stretch from the low flag to the high flag
                             // also goes into the value-area path.
+                            if (kvp.Value.low) inValueArea = true;
                             if (ep != 0 && sp != 0)
                             {
                                 gpV.AddLine(ep, sp, xI, y2);
-                                if (kvp.Value.low) inValueArea = true;
                                 if (inValueArea) gpH.AddLine(ep, sp, xI, y2);
                                 if (kvp.Value.high) inValueArea = false;
                             }

@@ -662,14 +662,14 @@ namespace NinjaTrader.Indicator
                             break;
 
                         case "Line":
+                        // The value-area path starts at the level flagged high and ends after
+                        // the level flagged low, following the profile walk order.
+                        if (kvpPriceLevel.Value.isValueAreaHigh) {
+                            inValueArea = true;
+                        }
+
                         if (prevX != 0 && prevY != 0) {
                             profilePath.AddLine(prevX, prevY, pointX, pointY);
-
-                            // The value-area path starts at the level flagged high and ends after
-                            // the level flagged low, following the profile walk order.
-                            if (kvpPriceLevel.Value.isValueAreaHigh) {
-                                inValueArea = true;
-                            }
 
                             if (inValueArea) {
                                 valueAreaPath.AddLine(prevX, prevY, pointX, pointY);
@@ -716,7 +716,7 @@ namespace NinjaTrader.Indicator
                     rightX = -1 + bounds.Right;
 
                     // Reads the ends of the value-area line to close it against the right edge the
-                    // same way; an empty path throws here and is reported by the catch.
+                    // same way.
                     firstPointX = (int)valueAreaPath.PathPoints[0].X;
                     firstPointY = (int)valueAreaPath.PathPoints[0].Y;
 
