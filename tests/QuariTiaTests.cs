@@ -127,11 +127,11 @@ public class QuariTiaTests
 		using (Run run = new Run())
 		{
 			Hours(run.Live(), new quariTia { PeriodTypeVar = "Hour", AlertOnVAPcross = true, AlertOnMarkersPrice = false });
-			int history = Sounds(run);
+			int before = Sounds(run);
 			run.Trade("15:56:10", 106.75).Trade("15:56:40", 106.75);
-			Assert.Equal(history + 1, Sounds(run));
+			Assert.Equal(before + 1, Sounds(run));
 			run.Trade("15:57:10", 106.25);
-			Assert.Equal(history + 2, Sounds(run));
+			Assert.Equal(before + 2, Sounds(run));
 		}
 	}
 
@@ -142,14 +142,14 @@ public class QuariTiaTests
 		{
 			// Five profiles: markers show 105.5 (Values[1]) and 104.5 (Values[2]); 103.5 is not shown.
 			quariTia vap = Hours(run.Live(), new quariTia { PeriodTypeVar = "Hour", NumberOfMarkers = 3 });
-			int history = Sounds(run);
+			int before = Sounds(run);
 			run.Trade("15:56:10", 105.25).Trade("15:56:40", 105.25);
 			Assert.Equal(105.5, vap.Values[1][0]);
-			Assert.Equal(history + 1, Sounds(run));
+			Assert.Equal(before + 1, Sounds(run));
 			run.Trade("15:57:10", 104);
-			Assert.Equal(history + 2, Sounds(run));
+			Assert.Equal(before + 2, Sounds(run));
 			run.Trade("15:58:10", 103.25);
-			Assert.Equal(history + 2, Sounds(run));
+			Assert.Equal(before + 2, Sounds(run));
 		}
 	}
 
