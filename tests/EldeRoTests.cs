@@ -167,4 +167,17 @@ public class EldeRoTests
 			Assert.DoesNotContain("Error", run.Output);
 		}
 	}
+
+	[Fact]
+	public void AZoneWithOneRowDoesNotHideTheOtherZones()
+	{
+		using (Run run = Start(new eldeRo { VapColorAlpha = 255 }))
+		{
+			// A zone over bar 4 alone has one row, 99; it comes before the zone over bars 1 to 3.
+			DateTime bar4 = Run.Day.AddHours(10).AddMinutes(5);
+			run.Chart.ChartObjects.Add(new ChartRectangle(run.Host.Bars, "VAPflat", bar4, 100, bar4, 98));
+			Rectangle(run, "VAPzone");
+			Assert.NotEmpty(Pixels(run, Color.DodgerBlue));
+		}
+	}
 }

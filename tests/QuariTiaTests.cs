@@ -199,4 +199,23 @@ public class QuariTiaTests
 			Assert.DoesNotContain("Error", run.Output);
 		}
 	}
+
+	[Fact]
+	public void AProfileWithOneRowDoesNotHideTheLaterOnes()
+	{
+		using (Run run = new Run())
+		{
+			quariTia vap = new quariTia { PeriodTypeVar = "Minute", PeriodValue = 60 };
+			run.Add(vap);
+			// Profiles start at bars 24, 36, 48, 60 and 72; every trade of the one from bar 36 is at 101.
+			for (int h = 9; h < 16; h++)
+				for (int k = 0; k < 12; k++)
+					run.Trade(h + ":" + (k * 5) + ":30", h == 12 ? 101 : h + 91 + (k % 4 == 0 ? 0.25 : 0));
+			Bitmap bitmap = run.Chart.ToBitmap();
+			// The running profile has its zone line, and still counts as the newest: its POC line,
+			// at 106, runs to the right edge in the colour of marker plot 0.
+			Assert.Equal(Color.LightSkyBlue.ToArgb(), bitmap.GetPixel(run.Chart.GetXByBarIdx(run.Host.Bars, 72), 3).ToArgb());
+			Assert.Equal(vap.Plots[0].Pen.Color.ToArgb(), bitmap.GetPixel(bitmap.Width - 3, run.Chart.GetYByValue(run.Host.Bars, 106)).ToArgb());
+		}
+	}
 }

@@ -425,11 +425,11 @@ namespace NinjaTrader.Indicator
 				foreach (vapStore vap in dicVAP.Values)
 				{
 					priceArr = vap.vapItem;
-					// A profile needs at least two price rows. Fewer ends this whole Plot pass,
-					// not just this zone.
+					// A profile needs at least two price rows. A zone with fewer is skipped, and
+					// the other zones are painted.
 					if (priceArr.Keys.Count < 2)
 					{
-						return;
+						continue;
 					}
 					
 					lowPriceY = ChartControl.GetYByValue(BarsArray[0], priceArr.Keys[0]);

@@ -659,9 +659,13 @@ namespace NinjaTrader.Indicator
                     }
                     sla = vap.vapItem;
                     acum++;
-                    // A profile with fewer than two price levels ends the whole loop, so later
-                    // profiles are not painted either.
-                    if (sla.Keys.Count < 2) break;
+                    // A profile with fewer than two price levels is not painted; it still counts in
+                    // paintIT, and the loop goes on with the next profile.
+                    if (sla.Keys.Count < 2)
+                    {
+                        paintIT++;
+                        continue;
+                    }
                     // Keys[0] is the lowest price and the last key is the highest.
                     zYh = ChartControl.GetYByValue(BarsArray[0], sla.Keys[0]);
                     zYl = ChartControl.GetYByValue(BarsArray[0], sla.Keys[sla.Keys.Count - 1]);
