@@ -205,8 +205,7 @@ public class QuariTiaTests
 	{
 		using (Run run = new Run())
 		{
-			quariTia vap = new quariTia { PeriodTypeVar = "Minute", PeriodValue = 60 };
-			run.Add(vap);
+			quariTia vap = run.Add(new quariTia { PeriodTypeVar = "Minute", PeriodValue = 60 });
 			// Profiles start at bars 24, 36, 48, 60 and 72; every trade of the one from bar 36 is at 101.
 			for (int h = 9; h < 16; h++)
 				for (int k = 0; k < 12; k++)
