@@ -130,6 +130,8 @@ public class EldeRoTests
 				Assert.Equal(Color.OrangeRed.ToArgb(), row(100.75));
 				Assert.Equal(Color.DodgerBlue.ToArgb(), row(101));
 				Assert.Equal(Color.DodgerBlue.ToArgb(), row(101.25));
+				// The value area high line lies on the crossing row, the value area's top.
+				Assert.Equal(Color.Orange.ToArgb(), bitmap.GetPixel(x, run.Chart.GetYByValue(run.Host.Bars, 100.75)).ToArgb());
 			}
 			Assert.DoesNotContain("Error", run.Output);
 		}

@@ -405,10 +405,9 @@ namespace NinjaTrader.Indicator
 					}
 				}
 	
-				// After the break, k is the row that crossed pcent, and the high flag goes on the
-				// row before it. Without a break it goes on the last row. When the first row alone
-				// crosses pcent (k is 0), it takes the high flag too.
-				vapInfo.vapItem.Values[Math.Max(1, k)-1].high = true;
+				// After the break, k is the row that crossed pcent, the value area's top row, and
+				// it takes the high flag. Without a break it goes on the last row.
+				vapInfo.vapItem.Values[Math.Min(k, vapInfo.vapItem.Count - 1)].high = true;
 			}
 			catch(Exception fault)
 			{
@@ -654,6 +653,7 @@ namespace NinjaTrader.Indicator
 									{
 										graphics.DrawLine(maxPen, zoneEndX, priceY, vpocEndX, priceY);
 									}
+									if (vpocPen != null) vpocPen.Dispose();
 									if (extendMaxVapToEndZone)
 									{
 										if (vap.endBar != 0)
@@ -749,6 +749,8 @@ namespace NinjaTrader.Indicator
 						graphics.FillPath(r, vaPath);
 						graphics.DrawLine(vpocPen, vpocX1, vpocY1, vpocX2, vpocY2);
 					}
+					path.Dispose();
+					vaPath.Dispose();
 				}
 			}
 			catch (Exception exception)
