@@ -53,18 +53,34 @@ public class QuariTiaTests
 		using (Run line = new Run())
 		{
 			Hours(bars, new quariTia { PeriodTypeVar = "Hour" });
-			Hours(line, new quariTia { PeriodTypeVar = "Hour", DrawStyle = "Line", DrawSide = "Right" });
+			Hours(line, new quariTia { PeriodTypeVar = "Hour", DrawStyle = "Line", DrawSide = "Right", ShowValueArea = false });
 			Bitmap left = bars.Chart.ToBitmap(), right = line.Chart.ToBitmap();
 			for (int bar = 12; bar <= 72; bar += 12)
 				Assert.Equal(bar > 12, left.GetPixel(bars.Chart.GetXByBarIdx(bars.Host.Bars, bar), 3).ToArgb() == Color.LightSkyBlue.ToArgb());
-			// The VPOC row (MaxVap pen) grows from the profile's start on the left, from its end on the right.
+			// The VPOC row (MaxVap pen) grows from the profile's start on the left, from its end on the right
+			// (the Line run has no value area, whose fill would cover the VPOC row at the area's top).
 			Assert.True(Blue(At(left, bars, 24, 20, 102.5)) && !Blue(At(left, bars, 36, -20, 102.5)));
 			Assert.True(Blue(At(right, line, 36, -20, 102.5)) && !Blue(At(right, line, 24, 20, 102.5)));
-			// Value-area rows in heat colour (OrangeRed, alpha by volume), VA line extended to the right edge.
+			// Value-area rows in heat colour (OrangeRed, alpha by volume).
 			Color heat = At(left, bars, 24, 20, 102.25);
 			Assert.True(heat.R == 255 && heat.G < 200 && heat.B < heat.G, heat.ToString());
-			Assert.Equal(Color.DarkOrange.ToArgb(), left.GetPixel(left.Width - 3, bars.Chart.GetYByValue(bars.Host.Bars, 105.25)).ToArgb());
+			// The VA lines, extended to the right edge, lie on the area's low row and on its top row, the VPOC row.
+			foreach (double price in new[] { 105.25, 105.5 })
+				Assert.Equal(Color.DarkOrange.ToArgb(), left.GetPixel(left.Width - 3, bars.Chart.GetYByValue(bars.Host.Bars, price)).ToArgb());
 			Assert.DoesNotContain("Error", bars.Output + line.Output);
+		}
+	}
+
+	[Fact]
+	public void NoMarkersStillOpenOneProfilePerPeriod()
+	{
+		using (Run run = new Run())
+		{
+			Hours(run, new quariTia { PeriodTypeVar = "Hour", NumberOfMarkers = 0 });
+			Bitmap bitmap = run.Chart.ToBitmap();
+			for (int bar = 24; bar <= 72; bar += 12)
+				Assert.Equal(Color.LightSkyBlue.ToArgb(), bitmap.GetPixel(run.Chart.GetXByBarIdx(run.Host.Bars, bar), 3).ToArgb());
+			Assert.DoesNotContain("BIP0", run.Output);
 		}
 	}
 

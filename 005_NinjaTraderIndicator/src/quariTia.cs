@@ -156,8 +156,9 @@ namespace NinjaTrader.Indicator
 
         protected override void OnStartUp()
         {
-            // One alert slot per marker; slot 0 is the running profile's level.
-            alerted = new int[_numberOfMarkers];
+            // One alert slot per marker, and at least one: slot 0 is the running profile's level,
+            // which the VAP cross alert uses too.
+            alerted = new int[Math.Max(1, _numberOfMarkers)];
             ChartControl.HorizontalGridLines = false;
             ChartControl.VerticalGridLines = false;
             pMaxVapH = (Pen)_vmax.Pen.Clone();
@@ -563,10 +564,9 @@ namespace NinjaTrader.Indicator
                 if (sumrange > range) break;
             }
 
-            // high goes on the level just below the one where the loop stopped, or on the top
-            // level if the loop ran out. Math.Max keeps the index at 0 when the first level alone
-            // passes range (j1 = 0).
-            sla.Values[Math.Max(1, j1) - 1].high = true;
+            // high goes on the level where the loop stopped, the value area's top, or on the top
+            // level if the loop ran out.
+            sla.Values[Math.Min(j1, sla.Count - 1)].high = true;
         }
 
         private bool crossTest(double crossVal)
@@ -938,6 +938,8 @@ namespace NinjaTrader.Indicator
                             graphics.FillPath(sbHeat, gpH);
                         }
                     }
+                    gpV.Dispose();
+                    gpH.Dispose();
                     paintIT++;
                 }
             }
