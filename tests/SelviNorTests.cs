@@ -79,6 +79,18 @@ public class SelviNorTests
 	}
 
 	[Fact]
+	public void AtTheNewestBarTheLiveProfileIsDrawnAlsoWhenCalculatedOnEachTick()
+	{
+		using (Run run = new Run())
+		{
+			selviNor profile = Feed(run.Live(), new selviNor { CalculateOnBarClose = false });
+			Bitmap picture = run.Chart.ToBitmap();
+			Assert.Equal(Color.OrangeRed.ToArgb(), picture.GetPixel(picture.Width - 3, Y(run, 100.625)).ToArgb());
+			run.Host.Remove(profile);
+		}
+	}
+
+	[Fact]
 	public void Job21_ScrolledBackTheTimerRebuildsTheProfileForTheLastPaintedBar()
 	{
 		using (Run run = new Run())
@@ -164,13 +176,14 @@ public class SelviNorTests
 	public void ValueAreaSearchesTakeTheShortestRunPastTheLevelAndTheLowestStartOnATie()
 	{
 		// Levels 10, 40, 30, 20 from one end, 70 %: the runs from the first and the second level both
-		// pass 70 after two levels; the first wins. Its lines mark the first two levels.
+		// pass 70 on their third level; the first wins. Its lines mark its first level and the level
+		// that passes 70.
 		using (Run run = new Run())
 		{
 			selviNor profile = Feed(run, new selviNor { ShowMaxLine = false }, 101, 10, 100.75, 40, 100.5, 30, 100.25, 20, 100.5, 1);
 			Bitmap picture = run.Chart.ToBitmap();
 			int x = run.Chart.GetXByBarIdx(run.Host.Bars, 0) + 4;
-			Assert.Equal(new[] { true, true, false }, new[] { 101, 100.75, 100.5 }.Select(p => picture.GetPixel(x, Y(run, p)).ToArgb() == Color.Orange.ToArgb()));
+			Assert.Equal(new[] { true, false, true }, new[] { 101, 100.75, 100.5 }.Select(p => picture.GetPixel(x, Y(run, p)).ToArgb() == Color.Orange.ToArgb()));
 			run.Host.Remove(profile);
 		}
 		using (Run run = new Run())
@@ -180,7 +193,7 @@ public class SelviNorTests
 			run.Trade("11:01:00", 100, 10).Trade("11:02:00", 100.25, 40).Trade("11:03:00", 100.5, 30).Trade("11:04:00", 100.75, 20).Trade("11:05:00", 100);
 			Bitmap picture = run.Chart.ToBitmap();
 			Assert.Equal(Color.DarkOrange.ToArgb(), picture.GetPixel(picture.Width - 3, Y(run, 100)).ToArgb());
-			Assert.NotEqual(Color.DarkOrange.ToArgb(), picture.GetPixel(picture.Width - 3, Y(run, 100.5)).ToArgb());
+			Assert.NotEqual(Color.DarkOrange.ToArgb(), picture.GetPixel(picture.Width - 3, Y(run, 100.75)).ToArgb());
 		}
 	}
 

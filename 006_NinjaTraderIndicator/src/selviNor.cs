@@ -136,7 +136,7 @@ namespace NinjaTrader.Indicator
         private SortedList<double, PriceLevel> liveProfile = new SortedList<double, PriceLevel>(new DescendingComparer());
         private ProfileStats liveStats = new ProfileStats();
         private ProfileStats historicStats = new ProfileStats();
-        private SortedList<double, PriceLevel> historicProfile = new SortedList<double, PriceLevel>();
+        private SortedList<double, PriceLevel> historicProfile = new SortedList<double, PriceLevel>(new DescendingComparer());
         private List<double> emptyLevels = new List<double>();
         private double maxVolume;
         private double widthScale;
@@ -306,8 +306,7 @@ namespace NinjaTrader.Indicator
         /// <summary>
         /// Adds one volume print to a profile keyed by price, then drops queued entries older than
         /// windowSeconds before the print's time and removes levels whose rolling total reaches
-        /// zero or less. Any exception is swallowed, so a failed call leaves the profile partly
-        /// updated.
+        /// zero or less. An exception is printed, and the profile is left partly updated.
         /// </summary>
         private void AddVolume(SortedList<double, PriceLevel> levels, ProfileStats stats, DateTime time, double price, double volume, bool historic)
         {
@@ -338,10 +337,9 @@ namespace NinjaTrader.Indicator
                     liveWindowStart = windowStart;
                 }
 
-                // The first level is always read from liveProfile, even when a historic profile is
-                // being built; with an empty live profile this throws and the whole call is
-                // abandoned by the catch.
-                PriceLevel firstLevel = liveProfile.Values [0];
+                // The first level of the profile being updated, which holds at least the print's
+                // own level.
+                PriceLevel firstLevel = levels.Values [0];
 
                 maxVolumePrice = levels.Keys [0];
                 maxLevelVolume = firstLevel.totalVolume;
@@ -354,10 +352,9 @@ namespace NinjaTrader.Indicator
                     counter = 0;
 
                     // Entries are queued in arrival order, so only the head can be older than the
-                    // window; the loop stops at the first entry still inside it. The counter is
-                    // compared against a count that shrinks on every dequeue, so a level can stop
-                    // trimming before every stale entry is gone.
-                    while (counter < priceLevel.entries.Count) {
+                    // window; the loop stops at the first entry still inside it or when the level's
+                    // queue is empty.
+                    while (priceLevel.entries.Count > 0) {
                         currentEntry = priceLevel.entries.Peek();
 
                         if (currentEntry.time < windowStart) {
@@ -408,7 +405,8 @@ namespace NinjaTrader.Indicator
                 }
 
                 emptyLevels.Clear();
-            } catch (Exception) {
+            } catch (Exception ex) {
+                Print("AddVolume:" + ex.Message);
             }
         }
 
@@ -445,7 +443,7 @@ namespace NinjaTrader.Indicator
         private void BuildProfile(DateTime startTime, DateTime endTime)
         {
             try {
-                int index = BarsArray [1].Count - BarsArray [1].GetBar(startTime);
+                int index = CurrentBars [1] - BarsArray [1].GetBar(startTime);
                 historicProfile.Clear();
 
                 do {
@@ -471,8 +469,9 @@ namespace NinjaTrader.Indicator
         /// <summary>
         /// Finds the shortest run of adjacent price levels whose volume passes valueAreaLevel
         /// percent of the total, and flags its first level as the high end and its last as the low
-        /// end. Example: levels of 10, 40, 30, 20 with 70 percent give a target of 70; the run
-        /// starting at 40 passes it after 40 and 30, so those two form the area.
+        /// end. Example: levels of 10, 40, 30, 20 with 70 percent give a target of 70; the runs
+        /// starting at 10 and at 40 both pass it on their third level, the first start wins, and
+        /// 10, 40 and 30 form the area.
         /// </summary>
         private void CalculateValueArea(SortedList<double, PriceLevel> levels)
         {
@@ -529,9 +528,9 @@ namespace NinjaTrader.Indicator
                 }
             }
 
-            // k is the level where the sum passed the target, or levels.Count when it never did;
-            // Math.Max keeps the index at zero or above when k is 0.
-            levels.Values [Math.Max(1, k) - 1].isValueAreaLow = true;
+            // k is the level where the sum passed the target, the area's last level, or
+            // levels.Count when it never did, and then the last level ends the area.
+            levels.Values [Math.Min(k, levels.Count - 1)].isValueAreaLow = true;
         }
 
         /// <summary>
@@ -544,7 +543,7 @@ namespace NinjaTrader.Indicator
 
             // Scrolling to a different bar re-enables the timer, which rebuilds the historic
             // profile and repaints about a second later.
-            if (ChartControl.LastBarPainted <= CurrentBars [0]) {
+            if (ChartControl.LastBarPainted < BarsArray [0].Count - 1) {
                 if (lastPaintedBar != ChartControl.LastBarPainted) {
                     if (refreshTimer != null) {
                         refreshTimer.Enabled = true;
@@ -686,13 +685,13 @@ namespace NinjaTrader.Indicator
                         graphics.DrawLine(lowVolumePen, -1 + bounds.Left, levelY, -1 + bounds.Right - Convert.ToInt32(kvpPriceLevel.Value.totalVolume * widthScale), levelY);
                     }
 
-                    if (showVaHighLine) {
+                    if (showVaLowLine) {
                         if (kvpPriceLevel.Value.isValueAreaLow) {
                             graphics.DrawLine(Plots [4].Pen, -1 + bounds.Right, pointY, startX, pointY);
                         }
                     }
 
-                    if (showVaLowLine) {
+                    if (showVaHighLine) {
                         if (kvpPriceLevel.Value.isValueAreaHigh) {
                             graphics.DrawLine(Plots [3].Pen, -1 + bounds.Right, pointY, startX, pointY);
                         }
@@ -729,6 +728,8 @@ namespace NinjaTrader.Indicator
                     valueAreaBrush.Color = valueAreaColor;
                     graphics.FillPath(valueAreaBrush, valueAreaPath);
                 }
+                profilePath.Dispose();
+                valueAreaPath.Dispose();
             } catch (Exception ex) {
                 Print("Plot:" + ex.Message);
             }
