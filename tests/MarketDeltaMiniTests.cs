@@ -54,6 +54,24 @@ public class MarketDeltaMiniTests
 	}
 
 	[Fact]
+	public void ALevelOverAnInt16OfLots_IsReadByOnBarUpdateAndTheQueries()
+	{
+		using (Run run = new Run())
+		{
+			MarketDeltaMini mdm = run.Add(new MarketDeltaMini());
+			run.Trade("09:57:30", 100).Trade("09:58:30", 100).Live();
+			// Bar 2 (10:00): an opening sell of 1 at 99.75, then 40000 bought at 100.
+			run.Level("09:59:10", 99.75, 1, 0).Level("09:59:20", 100, 0, 40000);
+			Assert.Equal(39999, mdm.Delta[0]);
+			Assert.Equal(39999, mdm.GetDelta(0));
+			Assert.Equal(new[] { 100.0 }, mdm.GetZones(2, 20, 1, "ask"));
+			Assert.Equal(40000, mdm.GetMaxBlock(2, 100));
+			Assert.Equal(40000, mdm.GetAskBlock(2, 100));
+			Assert.DoesNotContain("Error", run.Output);
+		}
+	}
+
+	[Fact]
 	public void ImbalanceRule_BidAgainstTheAskAboveAndAskAgainstTheBidBelow_AtOrOverTheThreshold()
 	{
 		using (Run run = new Run())

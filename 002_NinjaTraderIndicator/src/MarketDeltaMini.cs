@@ -483,8 +483,8 @@ namespace NinjaTrader.Indicator {
 				if (DeltaList.ContainsKey(priceKey))
 				{
 					levelParts= DeltaList[priceKey].Split('x');
-					bidVolume=Convert.ToInt16(levelParts[0]);
-					askVolume=Convert.ToInt16(levelParts[1]);
+					bidVolume=Convert.ToInt32(levelParts[0]);
+					askVolume=Convert.ToInt32(levelParts[1]);
 					
 					if (!firstLevelFound)
 					{
@@ -669,10 +669,10 @@ namespace NinjaTrader.Indicator {
 				if (DeltaList.ContainsKey(priceKey))
 				{
 					levelParts= DeltaList[priceKey].Split('x');
-					bidVolume=Convert.ToInt16(levelParts[0]);
-					askVolume=Convert.ToInt16(levelParts[1]);
-					totalBid=totalBid + Convert.ToInt16(levelParts[0]);
-					totalAsk=totalAsk + Convert.ToInt16(levelParts[1]);
+					bidVolume=Convert.ToInt32(levelParts[0]);
+					askVolume=Convert.ToInt32(levelParts[1]);
+					totalBid=totalBid + Convert.ToInt32(levelParts[0]);
+					totalAsk=totalAsk + Convert.ToInt32(levelParts[1]);
 				}
 			}
 			
@@ -1208,8 +1208,8 @@ namespace NinjaTrader.Indicator {
 					string[] blockDetail=DeltaList[keyTest].Split('x');
 					// The results are discarded, but a non-numeric volume field throws here, so
 					// the method returns 0 instead of a block size.
-					Convert.ToInt16(blockDetail[0]);
-					Convert.ToInt16(blockDetail[1]);
+					Convert.ToInt32(blockDetail[0]);
+					Convert.ToInt32(blockDetail[1]);
 					
 					bidBlock=0;
 					askBlock=0;
@@ -1239,8 +1239,8 @@ namespace NinjaTrader.Indicator {
 				if (DeltaList.ContainsKey(keyTest))
 				{
 					string[] blockDetail=DeltaList[keyTest].Split('x');
-					Convert.ToInt16(blockDetail[0]);
-					Convert.ToInt16(blockDetail[1]);
+					Convert.ToInt32(blockDetail[0]);
+					Convert.ToInt32(blockDetail[1]);
 					
 					bidBlock=0;
 					askBlock=0;
@@ -1271,8 +1271,8 @@ namespace NinjaTrader.Indicator {
 				if (DeltaList.ContainsKey(keyTest))
 				{
 					string[] blockDetail=DeltaList[keyTest].Split('x');
-					Convert.ToInt16(blockDetail[0]);
-					Convert.ToInt16(blockDetail[1]);
+					Convert.ToInt32(blockDetail[0]);
+					Convert.ToInt32(blockDetail[1]);
 					
 					bidBlock=0;
 					askBlock=0;
@@ -1315,8 +1315,8 @@ namespace NinjaTrader.Indicator {
 				if (DeltaList.ContainsKey(priceKey))
 				{	
 					levelParts = DeltaList[priceKey].Split('x');
-					int bid = Convert.ToInt16(levelParts[0]);
-					int ask = Convert.ToInt16(levelParts[1]);
+					int bid = Convert.ToInt32(levelParts[0]);
+					int ask = Convert.ToInt32(levelParts[1]);
 					
 					bidBlock=0;
 					askBlock=0;
