@@ -1,6 +1,7 @@
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
+using NinjaTrader.Data;
 using NinjaTrader.Indicator;
 using Xunit;
 
@@ -104,6 +105,20 @@ public class TordaVelTests
 			Assert.True(GreenAtRightEdge(run, 100));
 			run.Host.Remove(tv);
 			Assert.DoesNotContain(strip.Items.Cast<ToolStripItem>(), i => i.Name.StartsWith("brivaraOFzones"));
+		}
+	}
+
+	[Fact]
+	public void StartedWithoutAChart_StartsUpWithoutError()
+	{
+		using (Run run = new Run())
+		{
+			// A host with no chart, as a strategy or analyzer would run it; run only captures the output.
+			Host host = new Host(run.Host.Instrument, run.Host.Bars.Period, null);
+			host.Add(Narrow());
+			host.Feed(new MarketDataEventArgs(MarketDataType.Last, 101, 1, Run.Day.AddMinutes(1)));
+			host.Feed(new MarketDataEventArgs(MarketDataType.Last, 101, 1, Run.Day.AddMinutes(2)));
+			Assert.DoesNotContain("'tordaVel'", run.Output);
 		}
 	}
 

@@ -365,8 +365,8 @@ namespace NinjaTrader.Indicator
             mdm.AskThreshold = askThreshold;
             mdm.BidThreshold = bidThreshold;
 
-            // Access the NinjaTrader charting toolbar
-            ToolStrip strip = ChartControl.Controls["tsrTool"] as ToolStrip;
+            // Access the NinjaTrader charting toolbar; without a chart there is none
+            ToolStrip strip = ChartControl == null ? null : ChartControl.Controls["tsrTool"] as ToolStrip;
 
             // Create separator for clarity
             ToolStripSeparator ts = new ToolStripSeparator();
@@ -387,8 +387,11 @@ namespace NinjaTrader.Indicator
             }
             button.DropDownItemClicked += new ToolStripItemClickedEventHandler(SignalButtonClick);
 
-            strip.Items.Add(ts);
-            strip.Items.Add(button);
+            if (strip != null)
+            {
+                strip.Items.Add(ts);
+                strip.Items.Add(button);
+            }
 
             // The expiry lengths are fixed when the indicator starts. Changing the timeout type or
             // value takes effect only after a restart.
