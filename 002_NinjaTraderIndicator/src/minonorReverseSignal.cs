@@ -121,8 +121,8 @@ namespace NinjaTrader.Indicator
         protected override void Initialize()
         {
 			blockBounce = new IntSeries(this);
-            // The signal series keep only the platform's 256-bar lookback window.
-            MaximumBarsLookBack = MaximumBarsLookBack.TwoHundredFiftySix;
+            // The signal series keep every bar, so Plot can read any bar the chart is scrolled to.
+            MaximumBarsLookBack = MaximumBarsLookBack.Infinite;
             CalculateOnBarClose 	= false;	
 			single = new IntSeries(this);
             combined = new IntSeries(this);
