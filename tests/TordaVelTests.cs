@@ -123,6 +123,28 @@ public class TordaVelTests
 	}
 
 	[Fact]
+	public void BlockZoneWidth_ALevelOnMoreBarsInARowThanTheWidth_IsDrawnFromEachLaterBarToo()
+	{
+		tordaVel tv = new tordaVel { BlockZoneHeight = 1, BlockFrame = 1, BlockZoneWidth = 2 };
+		using (Run run = Start(tv))
+		{
+			// Bars 3, 4 and 5: a buy block of 25 at 100 and a sell block of 25 at 102.
+			foreach (string minute in new[] { "09:59", "10:00", "10:01" })
+				run.Level(minute + ":10", 101, 1, 0).Level(minute + ":20", 100, 0, 25).Level(minute + ":30", 102, 25, 0);
+			run.Level("10:02:10", 101, 1, 0);
+			// Bar 4's boxes start at bar 4; bar 5's lie over them from bar 5 to the right edge.
+			using (Bitmap bitmap = run.Chart.ToBitmap())
+				foreach (double price in new[] { 100, 102 })
+				{
+					int y = run.Chart.GetYByValue(run.Host.Bars, price);
+					int x = run.Chart.GetXByBarIdx(run.Host.Bars, 4) + run.Chart.BarSpace / 2;
+					Assert.NotEqual(bitmap.GetPixel(x, y).ToArgb(), bitmap.GetPixel(bitmap.Width - 3, y).ToArgb());
+				}
+			Assert.DoesNotContain("Error", run.Output);
+		}
+	}
+
+	[Fact]
 	public void ZoneRuns_GetZonesAndGetIStack_ReportEachRunStart_BrokenByGapsSmallLevelsOrNoImbalance()
 	{
 		tordaVel tv = new tordaVel { BlockZoneHeight = 2, StackedLevels = 2, MinStackSize = 10 };

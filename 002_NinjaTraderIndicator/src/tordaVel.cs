@@ -728,7 +728,7 @@ namespace NinjaTrader.Indicator
                                         // The loop walks back from key - 1 to key - blockZoneWidth
                                         // + 1. A bar with no zones ends the run, so the bars must
                                         // follow one another without a gap.
-                                        for (int i = key - 1; i > key - blockZoneWidth - 1; i--)
+                                        for (int i = key - 1; i > key - blockZoneWidth; i--)
                                         {
                                             if (!buyZones.ContainsKey(i))
                                             {
@@ -795,7 +795,7 @@ namespace NinjaTrader.Indicator
                                     {
                                         toDraw = false;
                                         touchedBars = 1;
-                                        for (int i = key - 1; i > key - blockZoneWidth - 1; i--)
+                                        for (int i = key - 1; i > key - blockZoneWidth; i--)
                                         {
                                             if (!sellZones.ContainsKey(i))
                                             {
