@@ -91,6 +91,19 @@ public class MarketDeltaMiniTests
 	}
 
 	[Fact]
+	public void ImbalanceRule_TheLowestLevelHasNoBidBelowIt_NotThePreviousScansTopLevel()
+	{
+		using (Run run = new Run())
+		{
+			MarketDeltaMini mdm = run.Add(new MarketDeltaMini());
+			run.Trade("09:57:30", 100).Trade("09:58:30", 100).Live();
+			// 10:00 bar: 2 sold and 1 bought at 100; the 10:01 bar opens with 5 bought at 100.
+			run.Level("09:59:10", 100, 2, 1).Level("10:00:10", 100, 0, 5);
+			Assert.Equal(0, mdm.AskImbalance[0]);
+		}
+	}
+
+	[Fact]
 	public void BidDecAndAskIncRules_StrictStepsOverTheLowestOrHighestCountLevelsWithTrades()
 	{
 		using (Run run = new Run())

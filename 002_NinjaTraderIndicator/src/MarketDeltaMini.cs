@@ -468,6 +468,8 @@ namespace NinjaTrader.Indicator {
 			askImbalanceSeries.Set(0); 
 			firstLevelFound =false;
 			lastLevelFound= false;
+			prevAsk=0;
+			prevBid=0;
 			
 
 			// Walks every tick from Low to High. Round2TickSize re-snaps the price on each step so
@@ -560,9 +562,8 @@ namespace NinjaTrader.Indicator {
 					}
 				
 					// Ask imbalance compares the ask here with the bid of the previously scanned
-					// level that had data. prevBid and prevAsk are fields, so at the lowest level
-					// they still hold values from the end of the previous scan. A zero on either
-					// side skips the test.
+					// level that had data. prevBid and prevAsk are cleared before the scan, so the
+					// lowest level is not tested. A zero on either side skips the test.
 					if (prevBid!=0 && prevAsk!=0 && askVolume>= prevBid * (AskThreshold / 100.0))
 					{
 						askImbalanceSeries.Set(askVolume);
