@@ -557,8 +557,10 @@ namespace NinjaTrader.Indicator
 			gfxPath.CloseAllFigures();
 
 			
-			graphics.FillPath(new SolidBrush(fillColor), gfxPath);
+			using (SolidBrush fillBrush = new SolidBrush(fillColor))
+				graphics.FillPath(fillBrush, gfxPath);
 			graphics.DrawPath(drawPen, gfxPath);
+			gfxPath.Dispose();
 		}
 		#endregion
 

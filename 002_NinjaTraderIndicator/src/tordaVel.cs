@@ -770,9 +770,11 @@ namespace NinjaTrader.Indicator
                                         // Color.FromArgb, which throws outside 0 to 255. That
                                         // exception is caught below and printed, and the zones
                                         // after it are not drawn.
-                                        g.FillRectangle(new SolidBrush(Color.FromArgb(blockBuyOpacity, blockBuyBackground)), drawingLeftLimitX, drawingUpperLimitY, bounds.Right - drawingLeftLimitX, drawingLowerLimitY - drawingUpperLimitY);
+                                        using (SolidBrush brush = new SolidBrush(Color.FromArgb(blockBuyOpacity, blockBuyBackground)))
+                                            g.FillRectangle(brush, drawingLeftLimitX, drawingUpperLimitY, bounds.Right - drawingLeftLimitX, drawingLowerLimitY - drawingUpperLimitY);
 
-                                        g.DrawRectangle(new Pen(blockBuyBorder), drawingLeftLimitX, drawingUpperLimitY, bounds.Right - drawingLeftLimitX, drawingLowerLimitY - drawingUpperLimitY);
+                                        using (Pen pen = new Pen(blockBuyBorder))
+                                            g.DrawRectangle(pen, drawingLeftLimitX, drawingUpperLimitY, bounds.Right - drawingLeftLimitX, drawingLowerLimitY - drawingUpperLimitY);
                                     }
                                 }
                             }
@@ -824,9 +826,11 @@ namespace NinjaTrader.Indicator
                                         drawingUpperLimitY = ChartControl.GetYByValue(this, price + BlockFrame * TickSize + (BlockZoneHeight - 1) * TickSize);
                                         drawingLowerLimitY = ChartControl.GetYByValue(this, price - BlockFrame * TickSize);
 
-                                        g.FillRectangle(new SolidBrush(Color.FromArgb(blockSellOpacity, blockSellBackground)), drawingLeftLimitX, drawingUpperLimitY, bounds.Right - drawingLeftLimitX, drawingLowerLimitY - drawingUpperLimitY);
+                                        using (SolidBrush brush = new SolidBrush(Color.FromArgb(blockSellOpacity, blockSellBackground)))
+                                            g.FillRectangle(brush, drawingLeftLimitX, drawingUpperLimitY, bounds.Right - drawingLeftLimitX, drawingLowerLimitY - drawingUpperLimitY);
 
-                                        g.DrawRectangle(new Pen(blockSellBorder), drawingLeftLimitX, drawingUpperLimitY, bounds.Right - drawingLeftLimitX, drawingLowerLimitY - drawingUpperLimitY);
+                                        using (Pen pen = new Pen(blockSellBorder))
+                                            g.DrawRectangle(pen, drawingLeftLimitX, drawingUpperLimitY, bounds.Right - drawingLeftLimitX, drawingLowerLimitY - drawingUpperLimitY);
                                     }
                                 }
                             }
@@ -853,9 +857,11 @@ namespace NinjaTrader.Indicator
                                         drawingUpperLimitY = ChartControl.GetYByValue(this, price + StackedFrame * TickSize + (stackedLevels - 1) * TickSize);
                                         drawingLowerLimitY = ChartControl.GetYByValue(this, price - StackedFrame * TickSize);
 
-                                        g.FillRectangle(new SolidBrush(Color.FromArgb(stackedBuyOpacity, stackedBuyBackground)), drawingLeftLimitX, drawingUpperLimitY, bounds.Right - drawingLeftLimitX, drawingLowerLimitY - drawingUpperLimitY);
+                                        using (SolidBrush brush = new SolidBrush(Color.FromArgb(stackedBuyOpacity, stackedBuyBackground)))
+                                            g.FillRectangle(brush, drawingLeftLimitX, drawingUpperLimitY, bounds.Right - drawingLeftLimitX, drawingLowerLimitY - drawingUpperLimitY);
 
-                                        g.DrawRectangle(new Pen(stackedBuyBorder), drawingLeftLimitX, drawingUpperLimitY, bounds.Right - drawingLeftLimitX, drawingLowerLimitY - drawingUpperLimitY);
+                                        using (Pen pen = new Pen(stackedBuyBorder))
+                                            g.DrawRectangle(pen, drawingLeftLimitX, drawingUpperLimitY, bounds.Right - drawingLeftLimitX, drawingLowerLimitY - drawingUpperLimitY);
                                     }
                                 }
                             }
@@ -877,9 +883,11 @@ namespace NinjaTrader.Indicator
                                         drawingUpperLimitY = ChartControl.GetYByValue(this, price + StackedFrame * TickSize + (stackedLevels - 1) * TickSize);
                                         drawingLowerLimitY = ChartControl.GetYByValue(this, price - StackedFrame * TickSize);
 
-                                        g.FillRectangle(new SolidBrush(Color.FromArgb(stackedSellOpacity, stackedSellBackground)), drawingLeftLimitX, drawingUpperLimitY, bounds.Right - drawingLeftLimitX, drawingLowerLimitY - drawingUpperLimitY);
+                                        using (SolidBrush brush = new SolidBrush(Color.FromArgb(stackedSellOpacity, stackedSellBackground)))
+                                            g.FillRectangle(brush, drawingLeftLimitX, drawingUpperLimitY, bounds.Right - drawingLeftLimitX, drawingLowerLimitY - drawingUpperLimitY);
 
-                                        g.DrawRectangle(new Pen(stackedSellBorder), drawingLeftLimitX, drawingUpperLimitY, bounds.Right - drawingLeftLimitX, drawingLowerLimitY - drawingUpperLimitY);
+                                        using (Pen pen = new Pen(stackedSellBorder))
+                                            g.DrawRectangle(pen, drawingLeftLimitX, drawingUpperLimitY, bounds.Right - drawingLeftLimitX, drawingLowerLimitY - drawingUpperLimitY);
                                     }
                                 }
                             }
