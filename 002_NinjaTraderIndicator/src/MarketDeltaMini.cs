@@ -710,8 +710,9 @@ namespace NinjaTrader.Indicator {
 				tradeSide="";
 				
 				// A trade at or above the best ask counts as a buy, at or below the best bid as a
-				// sell. A trade strictly between them is counted on neither side.
-				if (e.Price >= mydeltaItem.deltaAsk)
+				// sell. A trade strictly between them is counted on neither side, and no trade
+				// before the first ask quote is a buy.
+				if (mydeltaItem.deltaAsk != 0 && e.Price >= mydeltaItem.deltaAsk)
 				{
 					tradeSide=tradeSide + " ->Buy";
 					lastBuyPrice=e.Price;
