@@ -440,7 +440,7 @@ namespace NinjaTrader.Indicator
         {
 			try
 			{
-			new GraphicsPath();
+			new GraphicsPath().Dispose();
 			for (tempCount9 = ChartControl.FirstBarPainted; tempCount9 < ChartControl.LastBarPainted+1; tempCount9++)
 				{
                 // Converts the absolute bar index to bars-ago for the series. This local j hides
@@ -561,6 +561,7 @@ namespace NinjaTrader.Indicator
 				graphics.FillPath(fillBrush, gfxPath);
 			graphics.DrawPath(drawPen, gfxPath);
 			gfxPath.Dispose();
+			drawPen.Dispose();
 		}
 		#endregion
 
