@@ -80,7 +80,7 @@ public class QuariTiaTests
 			Bitmap bitmap = run.Chart.ToBitmap();
 			for (int bar = 24; bar <= 72; bar += 12)
 				Assert.Equal(Color.LightSkyBlue.ToArgb(), bitmap.GetPixel(run.Chart.GetXByBarIdx(run.Host.Bars, bar), 3).ToArgb());
-			Assert.DoesNotContain("BIP0", run.Output);
+			Assert.DoesNotMatch("BIP0|Error", run.Output);
 		}
 	}
 

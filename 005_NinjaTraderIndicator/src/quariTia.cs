@@ -210,7 +210,8 @@ namespace NinjaTrader.Indicator
             ts.Items.Add(s33);
             ts.Items.Add(s64);
 
-            Plots[0].Pen.Color = _dColor;
+            if (_numberOfMarkers > 0)
+                Plots[0].Pen.Color = _dColor;
         }
 
         /// <summary>
