@@ -108,7 +108,6 @@ namespace NinjaTrader.Indicator
         private double alertPrice;
         private int lastAlertBar;
         private VolumeEntry currentEntry;
-        private int counter;
         private PriceLevel currentLevel;
         private DateTime windowStart;
         private DateTime paintEndTime;
@@ -349,8 +348,6 @@ namespace NinjaTrader.Indicator
                 stats.maxVolume = 0;
 
                 foreach (PriceLevel priceLevel in levels.Values) {
-                    counter = 0;
-
                     // Entries are queued in arrival order, so only the head can be older than the
                     // window; the loop stops at the first entry still inside it or when the level's
                     // queue is empty.
@@ -360,8 +357,6 @@ namespace NinjaTrader.Indicator
                         if (currentEntry.time < windowStart) {
                             priceLevel.entries.Dequeue();
                             priceLevel.totalVolume -= currentEntry.volume;
-
-                            counter++;
                             continue;
                         }
 
