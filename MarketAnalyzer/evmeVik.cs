@@ -93,7 +93,7 @@ namespace NinjaTrader.MarketAnalyzer
 			private static string[] wavelist;
 		}	
 		int currday = 0;
-		double thirdfriday=0, settlementPrice = 0, upperAlert = 0;
+		double stdDeviation=0, settlementPrice = 0, upperAlert = 0;
 		DateTime settlementTime;
 		Color neutralColor = Color.Gray;
 		bool periodSet = true;
@@ -123,31 +123,23 @@ namespace NinjaTrader.MarketAnalyzer
 
 		private double stDev()
 		{
-			double numsqc = 0.0;
-			double aqw = 0;
+			double sumOfSquares = 0.0;
+			double sum = 0;
 			double average = 0.0;
-			double prc1 = 0.0;
-			double prc2 = 0.0;
-			double ret;
 
-			foreach (double test in settlementPrices)
+			foreach (double close in settlementPrices)
 			{
-				double prc =  test;
-				aqw += prc;
+				sum += close;
 			}
 			// Population deviation over Count. Closes 100 and 102 give mean 101, variance 1,
 			// deviation 1. With an empty queue this is 0/0, giving NaN.
-			average = aqw/settlementPrices.Count;
-			foreach (double test2 in settlementPrices)
+			average = sum/settlementPrices.Count;
+			foreach (double close in settlementPrices)
 			{
-				double prctemp = test2;
-				prc1 = (prctemp - average) * (prctemp - average);
-				numsqc += prc1;				
+				sumOfSquares += (close - average) * (close - average);
 			}
-			numsqc /= settlementPrices.Count;
-			prc2 = Math.Sqrt(numsqc);
-			ret = prc2;
-			return ret;
+			sumOfSquares /= settlementPrices.Count;
+			return Math.Sqrt(sumOfSquares);
 		}
 
 		protected override void OnBarUpdate()
@@ -174,9 +166,9 @@ namespace NinjaTrader.MarketAnalyzer
 						
 					}
 				}
-				thirdfriday=stDev();
+				stdDeviation=stDev();
 				// Closes 100 then 102 with StdNumber 0.8 give 102 + 1 * 0.8 = 102.8.
-				upperAlert = settlementPrice+thirdfriday*stdNumber;
+				upperAlert = settlementPrice+stdDeviation*stdNumber;
 				
 				switch (column)
 				{
