@@ -319,9 +319,9 @@ namespace NinjaTrader.Indicator
 				}
 				this.barCount += 1L;
 			}
-			long num = this.buyVolume - this.sellVolume;
+			long delta = this.buyVolume - this.sellVolume;
 			// A positive net goes to the green series; zero or negative goes to the red one.
-			if (num > 0L)
+			if (delta > 0L)
 			{
 				// When the sign flips within a bar, the other series is cleared so the bar shows a
 				// single colour. previousDelta starts at -1, so the first positive value clears
@@ -331,7 +331,7 @@ namespace NinjaTrader.Indicator
 					this.Values[2].Reset();
 				}
 				// Example: a forex net of 2,500,000 plots as 2.5.
-				this.DeltaUp.Set((double)num / (double)this.volumeDivisor);
+				this.DeltaUp.Set((double)delta / this.volumeDivisor);
 			}
 			else
 			{
@@ -339,16 +339,16 @@ namespace NinjaTrader.Indicator
 				{
 					this.Values[1].Reset();
 				}
-				this.DeltaDn.Set((double)num / (double)this.volumeDivisor);
+				this.DeltaDn.Set((double)delta / this.volumeDivisor);
 			}
-			this.previousDelta = num;
+			this.previousDelta = delta;
 			// Sounds and marks only fire on live bars.
 			if (this.Historical)
 			{
 				return;
 			}
 			// Each limit fires at most once per bar, tracked by the bar index it last fired on.
-			if ((double)num / (double)this.volumeDivisor >= this.UpperDeltaLimit && this.upperAlertBar != this.CurrentBar)
+			if ((double)delta / this.volumeDivisor >= this.UpperDeltaLimit && this.upperAlertBar != this.CurrentBar)
 			{
 				this.upperAlertBar = this.CurrentBar;
 				if (this.UpperDeltaSound != "Disabled")
@@ -357,10 +357,10 @@ namespace NinjaTrader.Indicator
 				}
 				if (this.MarkLimitBreak)
 				{
-					this.Signal.Set((double)num / (double)this.volumeDivisor);
+					this.Signal.Set((double)delta / this.volumeDivisor);
 				}
 			}
-			if ((double)num / (double)this.volumeDivisor <= this.LowerDeltaLimit && this.lowerAlertBar != this.CurrentBar)
+			if ((double)delta / this.volumeDivisor <= this.LowerDeltaLimit && this.lowerAlertBar != this.CurrentBar)
 			{
 				this.lowerAlertBar = this.CurrentBar;
 				if (this.LowerDeltaSound != "Disabled")
@@ -369,7 +369,7 @@ namespace NinjaTrader.Indicator
 				}
 				if (this.MarkLimitBreak)
 				{
-					this.Signal.Set((double)num / (double)this.volumeDivisor);
+					this.Signal.Set((double)delta / this.volumeDivisor);
 				}
 			}
 		}
@@ -423,7 +423,7 @@ namespace NinjaTrader.Indicator
 						}
 						else
 						{
-							this.color = Color.FromArgb((int)this.Alpha, ColorTranslator.FromHtml(value));
+							this.color = Color.FromArgb(this.Alpha, ColorTranslator.FromHtml(value));
 						}
 					}
 					catch (Exception)
@@ -444,7 +444,7 @@ namespace NinjaTrader.Indicator
 				{
 					if (value != this.color.A)
 					{
-						this.color = Color.FromArgb((int)value, this.color);
+						this.color = Color.FromArgb(value, this.color);
 					}
 				}
 			}
