@@ -24,18 +24,18 @@ namespace NinjaTrader.Indicator
     {
 		#region Variables
 			private MarketDeltaMini marketDelta;
-			private int tempCount = 0;
-			private int tempCount1 = 0;
-			private int tempCount2 = 0;
-			private int tempCount3 = 0;
-			private int tempCount4 = 0;
-			private int tempCount5 = 0;
-			private int tempCount6 = 0;
-			private int tempCount7 = 0;
-			private int tempCount8 = 0;
-			private int tempCount9 = 0;
-			private int tempCount10 = 0;
-			private int j = 0;
+			private int enabledTypes = 0;
+			private int shortSoundBar = 0;
+			private int longHits = 0;
+			private int shortHits = 0;
+			private int singleShortSoundBar = 0;
+			private int blockLongSoundBar = 0;
+			private int blockShortSoundBar = 0;
+			private int allShortSoundBar = 0;
+			private int allLongSoundBar = 0;
+			private int paintedBar = 0;
+			private int singleLongSoundBar = 0;
+			private int longSoundBar = 0;
 			private DateTime historyTime;
 			private bool upBlock=false;
 			private bool dnBlock=false;
@@ -144,25 +144,25 @@ namespace NinjaTrader.Indicator
 			// sounds.
 			if (switchCombined == true)
 			{
-				tempCount++;
+				enabledTypes++;
 			}
 			if (switchSingle == true)
 			{
-				tempCount += 1;
+				enabledTypes += 1;
 			}
 			if(block == true)
 			{
-				tempCount += 1;
+				enabledTypes += 1;
 			}
 		}
         protected override void OnBarUpdate()
         {
             // The patterns index back to bar 2, so at least three bars are needed.
             if(CurrentBar<2)return;
-			// Per-update counts of long (tempCount2) and short (tempCount3) hits. Each enabled
-			// type adds at most one, so they range from 0 to tempCount.
-			tempCount2=0;
-			tempCount3=0;
+			// Per-update counts of long and short hits. Each enabled type adds at most one, so they
+			// range from 0 to enabledTypes.
+			longHits=0;
+			shortHits=0;
 			if (switchCombined == true)
 			{
 				// Runs on every tick because CalculateOnBarClose is false. A 1 or -1 set earlier
@@ -171,13 +171,13 @@ namespace NinjaTrader.Indicator
 				if(this.combined[0]!=1 && this.combined[0]!=-1){this.combined.Set(0);}
 				// The combined pattern reads only bars 1 and 2: bar 1 is the reversal bar and bar
 				// 2 the breakdown bar. The mark itself goes on bar 0.
-				if(methodCallUpDn(this.currentLong))
+				if(reversalBarMatches(this.currentLong))
 				{
-					if(methodIsLowLow()|| !this.lowerLow)
+					if(isLowerLow()|| !this.lowerLow)
 					{
                         // The comparison is strict. With minNegDelta 1, bar 2's delta must be -2
                         // or lower.
-                        if (methodCallDnUp(this.previousLong) && marketDelta.Delta[2] < -minNegDelta)
+                        if (breakBarMatches(this.previousLong) && marketDelta.Delta[2] < -minNegDelta)
                         {
                             if (marketDelta.BidDec[1] || !this.bidDecreaseEnabled)
 							{
@@ -187,13 +187,13 @@ namespace NinjaTrader.Indicator
 	                                if(breakdownCot == 0 || marketDelta.CotPos[2] < breakdownCot)
 									{
 	                                this.combined.Set(1);
-									tempCount2++;
+									longHits++;
 									
-	                                // j holds the bar index of the last long sound, so the sound
-	                                // plays at most once per bar despite updates on every tick. It
-	                                // is never played on historical bars.
-	                                if(!this.Historical && j!=this.CurrentBar && this.longSound!="Disabled"){
-										j=this.CurrentBar;
+	                                // longSoundBar holds the bar index of the last long sound, so
+	                                // the sound plays at most once per bar despite updates on every
+	                                // tick. It is never played on historical bars.
+	                                if(!this.Historical && longSoundBar!=this.CurrentBar && this.longSound!="Disabled"){
+										longSoundBar=this.CurrentBar;
 	                                    this.PlaySound(NinjaTrader.Cbi.Core.InstallDir+"sounds\\"+this.longSound);}
 									}
 								}
@@ -202,11 +202,11 @@ namespace NinjaTrader.Indicator
 					}
 				}
 	
-				if(methodCallUpDn(this.currentShort))
+				if(reversalBarMatches(this.currentShort))
 				{
-					if(methodIsHighHigh()|| !this.higherHigh)
+					if(isHigherHigh()|| !this.higherHigh)
 					{
-                        if (methodCallDnUp(this.previousShort) && marketDelta.Delta[2] > minPosDelta)
+                        if (breakBarMatches(this.previousShort) && marketDelta.Delta[2] > minPosDelta)
                         {
                             if (marketDelta.AskInc[1] || !this.askIncreaseEnabled)
 							{
@@ -216,11 +216,11 @@ namespace NinjaTrader.Indicator
 								{
 	                                if(breakdownCot == 0 || 100d - marketDelta.CotPos[2] < breakdownCot)
 									{
-	                                if(!this.Historical && tempCount1!=this.CurrentBar && this.shortSound!="Disabled"){
-										tempCount1=this.CurrentBar;
+	                                if(!this.Historical && shortSoundBar!=this.CurrentBar && this.shortSound!="Disabled"){
+										shortSoundBar=this.CurrentBar;
 	                                    this.PlaySound(NinjaTrader.Cbi.Core.InstallDir+"sounds\\"+this.shortSound);}
 	                                this.combined.Set(-1);
-									tempCount3++;
+									shortHits++;
 									}
 								}
                             }
@@ -237,9 +237,9 @@ namespace NinjaTrader.Indicator
 					if(marketDelta.BottomAsk[0]==0 && marketDelta.CotPos[0] < singleDeclineCot)
 					{
 						       this.single.Set(1);
-							   tempCount2++;
-							if(!this.Historical && this.tempCount10!=this.CurrentBar && this.singleLongSound!="Disabled"){
-								this.tempCount10=this.CurrentBar;
+							   longHits++;
+							if(!this.Historical && this.singleLongSoundBar!=this.CurrentBar && this.singleLongSound!="Disabled"){
+								this.singleLongSoundBar=this.CurrentBar;
 								this.PlaySound(NinjaTrader.Cbi.Core.InstallDir+"sounds\\"+this.singleLongSound);
 							}
 					}
@@ -250,9 +250,9 @@ namespace NinjaTrader.Indicator
 					if(marketDelta.TopBid[0]==0 && 100d - marketDelta.CotPos[0] < singleIncreaseCot)
 					{
 						       this.single.Set(-1);
-							   tempCount3++;
-							if(!this.Historical && this.tempCount4!=this.CurrentBar && this.singleShortSound!="Disabled"){
-								this.tempCount4=this.CurrentBar;
+							   shortHits++;
+							if(!this.Historical && this.singleShortSoundBar!=this.CurrentBar && this.singleShortSound!="Disabled"){
+								this.singleShortSoundBar=this.CurrentBar;
 								this.PlaySound(NinjaTrader.Cbi.Core.InstallDir+"sounds\\"+this.singleShortSound);
 							}
 					}
@@ -263,12 +263,12 @@ namespace NinjaTrader.Indicator
 			if(block == true)
 			{
 			if(this.blockBounce[0]!=1 && this.blockBounce[0]!=-1){this.blockBounce.Set(0);}
-				double lvlX=0;
-				long tmp=marketDelta.GetMaxBlock(CurrentBar,Close[0]);
+				double levelPrice=0;
+				long maxBlock=marketDelta.GetMaxBlock(CurrentBar,Close[0]);
 			    // A level is stored when this bar's largest block at the close is strictly above
 			    // minBlockSize. The key is the bar time plus close as text, so the same time and
 			    // price is stored only once.
-			    if(tmp>minBlockSize&&!strLvList.Contains(Time[0]+"_"+Close[0]))
+			    if(maxBlock>minBlockSize&&!strLvList.Contains(Time[0]+"_"+Close[0]))
 			    {
 					strLvList.Add(Time[0]+"_"+Close[0]);
 				}
@@ -289,22 +289,22 @@ namespace NinjaTrader.Indicator
 				// Every stored level is tested. When several match, the last Set in list order
 				// decides the mark, while upBlock and dnBlock record that either side matched at
 				// all.
-				foreach(string lv in strLvList)
+				foreach(string level in strLvList)
 				{
-				   lvlX=Convert.ToDouble(lv.Split('_')[1]);
+				   levelPrice=Convert.ToDouble(level.Split('_')[1]);
 				   // The parsed price is snapped to the tick grid before the band test.
-				   lvlX=Instrument.MasterInstrument.Round2TickSize(lvlX);
+				   levelPrice=Instrument.MasterInstrument.Round2TickSize(levelPrice);
 			   		if(marketDelta.TopBid[0]==0)
 					{
 						if(marketDelta.AskInc[0]||!this.askIncreaseEnabled)
 						{
 							// The band is ±blockWall ticks around the level. With level 100.00,
 							// tick 0.25 and wall 1, High must lie from 99.75 to 100.25.
-							if(High[0]<=lvlX+blockWall*TickSize&&High[0]>= lvlX-blockWall*TickSize && marketDelta.BidImbalance[0]!=0){
+							if(High[0]<=levelPrice+blockWall*TickSize&&High[0]>= levelPrice-blockWall*TickSize && marketDelta.BidImbalance[0]!=0){
 							    this.blockBounce.Set(-1);
 								upBlock=true;
-				                if(!this.Historical &&  this.tempCount6!= this.CurrentBar  && this.blockShortSound !="Disabled"){	
-									this.tempCount6 =  this.CurrentBar;
+				                if(!this.Historical &&  this.blockShortSoundBar!= this.CurrentBar  && this.blockShortSound !="Disabled"){	
+									this.blockShortSoundBar =  this.CurrentBar;
 					                this.PlaySound(NinjaTrader.Cbi.Core.InstallDir+"sounds\\"+this.blockShortSound);}
 							}
 						}
@@ -313,11 +313,11 @@ namespace NinjaTrader.Indicator
 					{
 						if(marketDelta.BidDec[0]||!this.bidDecreaseEnabled)
 						{
-							if(Low[0]<=lvlX+blockWall*TickSize&&Low[0]>= lvlX-blockWall*TickSize && marketDelta.AskImbalance[0]!=0){	   
+							if(Low[0]<=levelPrice+blockWall*TickSize&&Low[0]>= levelPrice-blockWall*TickSize && marketDelta.AskImbalance[0]!=0){	   
 							    this.blockBounce.Set(1);
 								dnBlock=true;
-								if(!this.Historical && this.tempCount5!=this.CurrentBar && this.blockLongSound !="Disabled"){
-									this.tempCount5=this.CurrentBar;
+								if(!this.Historical && this.blockLongSoundBar!=this.CurrentBar && this.blockLongSound !="Disabled"){
+									this.blockLongSoundBar=this.CurrentBar;
 					                this.PlaySound(NinjaTrader.Cbi.Core.InstallDir+"sounds\\"+this.blockLongSound);}
 							}
 						}
@@ -326,24 +326,24 @@ namespace NinjaTrader.Indicator
 				// Block adds at most one hit per side, however many levels matched.
 				if(dnBlock)
 				{
-				    tempCount2++;
+				    longHits++;
 				}
 				if(upBlock)
 				{
-				    tempCount3++;
+				    shortHits++;
 				}
         	}
 			// The "all" long sound plays only when every enabled type gave a long on this update.
-			// For example, with Combined and Block on, tempCount is 2, so it needs both a combined
+			// For example, with Combined and Block on, enabledTypes is 2, so it needs both a combined
 			// long and a block bounce long.
-			if(!Historical &&tempCount2 == tempCount && tempCount8!= CurrentBar && this.allLongSound !="Disabled")
+			if(!Historical &&longHits == enabledTypes && allLongSoundBar!= CurrentBar && this.allLongSound !="Disabled")
 			{
-				tempCount8 = CurrentBar;
+				allLongSoundBar = CurrentBar;
 				PlaySound(Core.InstallDir+"sounds\\"+this.allLongSound);
 			}
-			if(!Historical &&tempCount3 == tempCount && tempCount7!= CurrentBar && this.allShortSound !="Disabled")
+			if(!Historical &&shortHits == enabledTypes && allShortSoundBar!= CurrentBar && this.allShortSound !="Disabled")
 			{
-				tempCount7 = CurrentBar;
+				allShortSoundBar = CurrentBar;
 				PlaySound(Core.InstallDir+"sounds\\"+this.allShortSound);
 			}
 			
@@ -354,27 +354,27 @@ namespace NinjaTrader.Indicator
 		/// <summary>
 		/// Accepts the barConverter values. Any other string makes the pattern fail.
 		/// </summary>
-		private bool methodCallUpDn(string doneSide)
+		private bool reversalBarMatches(string direction)
         {
-			switch(doneSide)
+			switch(direction)
 			{
 				case "Anything": return true;
-				case "Up": return methodPreviousUp();
-				case "Down": return methodPreviousDn();
+				case "Up": return reversalBarUp();
+				case "Down": return reversalBarDown();
 
 			}
 			return false;
 		}
 		/// <summary>
-		/// Same values as methodCallUpDn, applied to bar 2.
+		/// Same values as reversalBarMatches, applied to bar 2.
 		/// </summary>
-		private bool methodCallDnUp(string doneSide)
+		private bool breakBarMatches(string direction)
         {
-			switch(doneSide)
+			switch(direction)
 			{
 				case "Anything": return true;
-				case "Up": return methodDnPreviousUp();
-				case "Down": return methodUpPreviousDn();
+				case "Up": return breakBarUp();
+				case "Down": return breakBarDown();
 
 			}
 			return false;
@@ -383,7 +383,7 @@ namespace NinjaTrader.Indicator
 		#endregion
 		
 		#region NowMethod
-		private bool methodPreviousUp()
+		private bool reversalBarUp()
         {
             if (this.Close[1] > this.Open[1])
             {
@@ -391,7 +391,7 @@ namespace NinjaTrader.Indicator
             }
             return false;
 		}
-		private bool methodIsLowLow()
+		private bool isLowerLow()
         {
             if (this.Low[1] < this.Low[2])
             {
@@ -399,7 +399,7 @@ namespace NinjaTrader.Indicator
             }
             return false;
 		}
-		private bool methodUpPreviousDn()
+		private bool breakBarDown()
         {
             if (this.Close[2] < this.Open[2])
             {
@@ -407,17 +407,17 @@ namespace NinjaTrader.Indicator
             }
             return false;
 		}
-		private bool methodPreviousDn()
+		private bool reversalBarDown()
         {
             // A bar with Close equal to Open counts as Down here, but does not count in
-            // methodUpPreviousDn.
+            // breakBarDown.
             if (this.Close[1] < this.Open[1] || this.Close[1] == this.Open[1])
             {
                 return true;
             }
             return false;
 		}
-		private bool methodIsHighHigh()
+		private bool isHigherHigh()
         {
             if (this.High[1] > this.High[2])
             {
@@ -425,7 +425,7 @@ namespace NinjaTrader.Indicator
             }
             return false;
 		}
-		private bool methodDnPreviousUp()
+		private bool breakBarUp()
         {
             if (this.Close[2] > this.Open[2])
             {
@@ -440,25 +440,23 @@ namespace NinjaTrader.Indicator
         {
 			try
 			{
-			new GraphicsPath().Dispose();
-			for (tempCount9 = ChartControl.FirstBarPainted; tempCount9 < ChartControl.LastBarPainted+1; tempCount9++)
+			for (paintedBar = ChartControl.FirstBarPainted; paintedBar < ChartControl.LastBarPainted+1; paintedBar++)
 				{
-                // Converts the absolute bar index to bars-ago for the series. This local j hides
-                // the field j used as the long sound guard.
-                int j = this.Bars.Count - tempCount9 - 1;
-					if (j >= 0)
+                // Converts the absolute bar index to bars-ago for the series.
+                int barsAgo = this.Bars.Count - paintedBar - 1;
+					if (barsAgo >= 0)
 					{
 					indSize	= ChartControl.BarSpace;
-					indStart = ChartControl.GetXByBarIdx(this.BarsArray[0],tempCount9);
+					indStart = ChartControl.GetXByBarIdx(this.BarsArray[0],paintedBar);
 					// Rows are filled in the order Single, Combined, Block, skipping disabled
 					// ones, so indColors[k] is the k-th row from the top.
 					indColors.Clear();
 					
 					if(switchSingle==true)
 					{
-		                if (this.Single[j] == 1)
+		                if (this.Single[barsAgo] == 1)
 		                    indColor = this.singleLong;
-		                else if (this.Single[j] == -1)
+		                else if (this.Single[barsAgo] == -1)
 		                    indColor = this.singleShort;
 		                else
 		                    indColor = Color.Transparent;
@@ -466,9 +464,9 @@ namespace NinjaTrader.Indicator
 					}
 					if (switchCombined==true)
 					{
-		                if (this.Combined[j] == 1)
+		                if (this.Combined[barsAgo] == 1)
 		                    indColor = this.reverseLong;
-		                else if (this.Combined[j] == -1)
+		                else if (this.Combined[barsAgo] == -1)
 		                    indColor = this.reverseShort;
 		                else
 		                    indColor = Color.Transparent;
@@ -476,27 +474,27 @@ namespace NinjaTrader.Indicator
 					}
 					if (block==true)
 					{
-		                if (this.BlockBounce[j] == 1)
+		                if (this.BlockBounce[barsAgo] == 1)
 		                    indColor = this.blockLong;
-		                else if (this.BlockBounce[j] == -1)
+		                else if (this.BlockBounce[barsAgo] == -1)
 		                    indColor = this.blockShort;
 		                else
 		                    indColor = Color.Transparent;
 						indColors.Add(indColor);
 					}
-					// Each enabled type gets an equal row of indHeight / tempCount. For example,
+					// Each enabled type gets an equal row of indHeight / enabledTypes. For example,
 					// with height 100 and spacing 5, indHeight is 90. With three types each row is
 					// 30 tall, centred at 15, 45 and 75.
 					indHeight = bounds.Height-(this.indItemSpace*2);
-                    // With tempCount 0, nothing is drawn.
-                    if(tempCount==1)
+                    // With enabledTypes 0, nothing is drawn.
+                    if(enabledTypes==1)
 					{
 						indHalf = indHeight/2;
 						indY=indHeight/2;
 						RoundedRect(g,new Rectangle(indStart-indSize/2,
 						bounds.Top+indItemSpace/2+indY-indHalf,indSize,indHalf*2),4,new Pen(Color.Silver),indColors[0]);
 					}
-                    if(tempCount==2)
+                    if(enabledTypes==2)
 					{
 						indHalf = indHeight/4;
 						indY=indHeight/4;indTop=3*indHeight/4;
@@ -505,7 +503,7 @@ namespace NinjaTrader.Indicator
 	                    RoundedRect(g,new Rectangle(indStart-indSize/2,
 						bounds.Top+indItemSpace/2+indTop-indHalf,indSize,indHalf*2),4,new Pen(Color.Silver),indColors[1]);
 					}
-                    if(tempCount==3)
+                    if(enabledTypes==3)
 					{
 						indHalf = indHeight/6;
 						indY=indHeight/6;indTop=3*indHeight/6;indBottom=5*indHeight/6;
@@ -588,7 +586,7 @@ namespace NinjaTrader.Indicator
         }
 		#endregion
 		
-		#region Test
+		#region signalConverter
 		public class signalConverter : TypeConverter 
 		{
    			public signalConverter(){}
@@ -711,7 +709,7 @@ namespace NinjaTrader.Indicator
 		#region WaveConverter
         public class WaveConverter : TypeConverter
         {
-            private static string[] logFiles;
+            private static string[] soundFiles;
 
             public WaveConverter()
             {
@@ -731,19 +729,19 @@ namespace NinjaTrader.Indicator
             {
                 // The file list is built once and cached statically. Wave files added later appear
                 // only after the cache is rebuilt in a new process.
-                if (logFiles == null)
+                if (soundFiles == null)
                 {
                     string[] waveFiles = Directory.GetFiles(Core.InstallDir + "\\sounds\\\\", "*.wav");
-                    System.Collections.Specialized.StringCollection columns = new System.Collections.Specialized.StringCollection();
+                    System.Collections.Specialized.StringCollection fileNames = new System.Collections.Specialized.StringCollection();
                     for (int i = 0; i < waveFiles.Length; i++)
-                        columns.Add(Path.GetFileName(waveFiles[i]));
-                    logFiles = new string[columns.Count + 1];
-                    columns.CopyTo(logFiles, 1);
+                        fileNames.Add(Path.GetFileName(waveFiles[i]));
+                    soundFiles = new string[fileNames.Count + 1];
+                    fileNames.CopyTo(soundFiles, 1);
                     // "Disabled" is the first entry and is the value OnBarUpdate treats as no
                     // sound.
-                    logFiles[0] = "Disabled";
+                    soundFiles[0] = "Disabled";
                 }
-                return new StandardValuesCollection(logFiles);
+                return new StandardValuesCollection(soundFiles);
             }
         }
         #endregion
@@ -1022,7 +1020,7 @@ namespace NinjaTrader.Indicator
 			set { increaseCot = Math.Max(0, value); }
 		}
 		#endregion
-		#region Signle Signal
+		#region Single Signal
 		[Description("")]
 		[GridCategory("Single Long Signal"),Gui.Design.DisplayName("DeclineCotPosition")]
 		public int SingleLongDeclineCotPosition
