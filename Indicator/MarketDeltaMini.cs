@@ -41,8 +41,8 @@ namespace NinjaTrader.Indicator {
 				private MarketDeltaMini myBase;
 				
 				private string DetailText;
-				private string tmpV;
-				private double tmpBar;
+				private string levelKey;
+				private double previousDelta;
 				private bool dbg;
 				private int totalSdp;
 				
@@ -63,29 +63,29 @@ namespace NinjaTrader.Indicator {
 					{
 						DetailText="";
 						// barStamp still holds the previous bar's index until it is reassigned
-						// below, so every tmpV key built before that point addresses the old bar.
+						// below, so every levelKey key built before that point addresses the old bar.
 						if (barStamp != myBase.CurrentBar)
 						{
 							dbg=false;
-							tmpBar=myBase.deltaSeries[1];
-							string[] ctmp,ctmp1;
+							previousDelta=myBase.deltaSeries[1];
+							string[] buyParts,sellParts;
 							
 							// Time[1] is the previous bar's timestamp. A trade at or after it is
 							// treated as belonging to the bar now starting.
 							if (myBase.lastBuyTime>=myBase.Time[1])
 							{	
 								DetailText="1";
-								tmpV=barStamp +"-"+ myBase.lastBuyPrice ;
+								levelKey=barStamp +"-"+ myBase.lastBuyPrice ;
 							
 								// bidVolumes and askVolumes hold running totals for one bar.
 								// Subtracting here leaves the old bar's level as it was before
 								// that trade.
 								myBase.askVolumes[myBase.lastBuyPrice] =Convert.ToInt32(myBase.askVolumes[myBase.lastBuyPrice]) - Convert.ToInt32(myBase.lastBuyVolume);
 							
-								if (!DeltaList.ContainsKey(tmpV))
+								if (!DeltaList.ContainsKey(levelKey))
 								{
 									DetailText="2";
-									DeltaList.Add(tmpV, myBase.bidVolumes[myBase.lastBuyPrice].ToString("0") + "x" + myBase.askVolumes[myBase.lastBuyPrice].ToString("0") + "x" + GetBlock(maxBidBlocks,myBase.lastBuyPrice) + "x" + GetBlock(maxAskBlocks,myBase.lastBuyPrice));
+									DeltaList.Add(levelKey, myBase.bidVolumes[myBase.lastBuyPrice].ToString("0") + "x" + myBase.askVolumes[myBase.lastBuyPrice].ToString("0") + "x" + GetBlock(maxBidBlocks,myBase.lastBuyPrice) + "x" + GetBlock(maxAskBlocks,myBase.lastBuyPrice));
 								}
 								else
 								{
@@ -94,8 +94,8 @@ namespace NinjaTrader.Indicator {
 									// Fields 2 and 3, the largest bid and ask trades, are copied
 									// through unchanged, and GetPart yields an empty string if the
 									// entry had fewer fields.
-									ctmp=DeltaList[tmpV].Split('x');
-									DeltaList[tmpV] = GetVolume(Bids, myBase.lastBuyPrice) + "x" + GetVolume(Asks, myBase.lastBuyPrice) + "x" + GetPart(ctmp,2)+ "x" + GetPart(ctmp,3);
+									buyParts=DeltaList[levelKey].Split('x');
+									DeltaList[levelKey] = GetVolume(Bids, myBase.lastBuyPrice) + "x" + GetVolume(Asks, myBase.lastBuyPrice) + "x" + GetPart(buyParts,2)+ "x" + GetPart(buyParts,3);
 								}
 								dbg=true;
 							}
@@ -103,19 +103,19 @@ namespace NinjaTrader.Indicator {
 							if (myBase.lastSellTime>=myBase.Time[1])
 							{
 								DetailText="4";
-								tmpV = barStamp.ToString() + "-" + myBase.lastSellPrice;
+								levelKey = barStamp.ToString() + "-" + myBase.lastSellPrice;
 								myBase.bidVolumes[myBase.lastSellPrice] = Convert.ToInt32(myBase.bidVolumes[myBase.lastSellPrice]) - Convert.ToInt32(myBase.lastSellVolume);
 							
-								if (!DeltaList.ContainsKey(tmpV))
+								if (!DeltaList.ContainsKey(levelKey))
 								{
 									DetailText="5";
-									DeltaList.Add(tmpV, myBase.bidVolumes[myBase.lastSellPrice].ToString("0") + "x" + myBase.askVolumes[myBase.lastSellPrice].ToString("0") + "x" + GetBlock(maxBidBlocks,myBase.lastSellPrice) + "x" + GetBlock(maxAskBlocks,myBase.lastSellPrice));
+									DeltaList.Add(levelKey, myBase.bidVolumes[myBase.lastSellPrice].ToString("0") + "x" + myBase.askVolumes[myBase.lastSellPrice].ToString("0") + "x" + GetBlock(maxBidBlocks,myBase.lastSellPrice) + "x" + GetBlock(maxAskBlocks,myBase.lastSellPrice));
 								}
 								else
 								{
 									DetailText="6";
-									ctmp1= DeltaList[tmpV].Split('x');
-									DeltaList[tmpV] = GetVolume(Bids, myBase.lastSellPrice) + "x" + GetVolume(Asks, myBase.lastSellPrice)+ "x" + GetPart(ctmp1,2)+ "x" + GetPart(ctmp1,3);
+									sellParts= DeltaList[levelKey].Split('x');
+									DeltaList[levelKey] = GetVolume(Bids, myBase.lastSellPrice) + "x" + GetVolume(Asks, myBase.lastSellPrice)+ "x" + GetPart(sellParts,2)+ "x" + GetPart(sellParts,3);
 								}
 								dbg=true;
 							}
@@ -146,15 +146,15 @@ namespace NinjaTrader.Indicator {
 								
 									myBase.askVolumes[myBase.lastBuyPrice] = Convert.ToInt32(myBase.askVolumes[myBase.lastBuyPrice]) + Convert.ToInt32(myBase.lastBuyVolume);
 								
-									tmpV = barStamp +"-"+ myBase.lastBuyPrice ;
+									levelKey = barStamp +"-"+ myBase.lastBuyPrice ;
 								
-									if (!DeltaList.ContainsKey(tmpV))
+									if (!DeltaList.ContainsKey(levelKey))
 									{
 									
 										// Format of every DeltaList value: bid volume x ask volume
 										// x largest single sell x largest single buy, keyed
 										// "barIndex-price".
-										DeltaList.Add(tmpV,GetVolume(Bids, myBase.lastBuyPrice) + "x" +GetVolume(Asks, myBase.lastBuyPrice)+ "x0x0" );
+										DeltaList.Add(levelKey,GetVolume(Bids, myBase.lastBuyPrice) + "x" +GetVolume(Asks, myBase.lastBuyPrice)+ "x0x0" );
 									}						
 									
 								}
@@ -167,10 +167,10 @@ namespace NinjaTrader.Indicator {
 								
 									myBase.bidVolumes[myBase.lastSellPrice] = Convert.ToInt32(myBase.bidVolumes[myBase.lastSellPrice]) + Convert.ToInt32(myBase.lastSellVolume);
 								
-									tmpV = barStamp.ToString() + "-" + myBase.lastSellPrice;
-									if (!DeltaList.ContainsKey(tmpV))
+									levelKey = barStamp.ToString() + "-" + myBase.lastSellPrice;
+									if (!DeltaList.ContainsKey(levelKey))
 									{
-										DeltaList.Add(tmpV, GetVolume(Bids, myBase.lastSellPrice)+ "x" +GetVolume(Asks, myBase.lastSellPrice)+ "x0x0");
+										DeltaList.Add(levelKey, GetVolume(Bids, myBase.lastSellPrice)+ "x" +GetVolume(Asks, myBase.lastSellPrice)+ "x0x0");
 									}
 								
 								}
@@ -196,22 +196,19 @@ namespace NinjaTrader.Indicator {
 				private string DetailedStamp(SortedList<double, int> bids, SortedList<double, int> asks, SortedList<double,long> bidBlocks, SortedList<double,long> askBlocks)
 				{
 					stampText="";
-					double tmpFloat=0;
-					double tmpV;
+					double levelPrice=0;
 				
 					try
 					{
 						foreach (double key in bids.Keys)
 						{
-							tmpV=(double) key;
-						
-							tmpFloat=tmpV;
-							stampText = stampText + tmpV + ":" + GetVolume(bids, tmpV) +"x"+ GetVolume(asks, tmpV) + "x" +GetBlock(bidBlocks, tmpV)+"x"+GetBlock(askBlocks, tmpV)+ Environment.NewLine ;
+							levelPrice=key;
+							stampText = stampText + key + ":" + GetVolume(bids, key) +"x"+ GetVolume(asks, key) + "x" +GetBlock(bidBlocks, key)+"x"+GetBlock(askBlocks, key)+ Environment.NewLine ;
 						}
 					}
 					catch (Exception exception)
 					{
-						myBase.Print("!Error:DeltaStamp:" + tmpFloat + " " + exception.Message);
+						myBase.Print("!Error:DeltaStamp:" + levelPrice + " " + exception.Message);
 					}
 					return stampText;
 				}
@@ -223,21 +220,19 @@ namespace NinjaTrader.Indicator {
 				private string ShortStamp(SortedList<double, int> bids, SortedList<double, int> asks, SortedList<double,long> bidBlocks, SortedList<double,long> askBlocks)
 				{
 					stampText="";
-					double tmpFloat=0;
-					double tmpV;
+					double levelPrice=0;
 				
 					try
 					{
 						foreach (double key in bids.Keys)
 						{
-							tmpV=(double) key;
-							tmpFloat=tmpV;
-							stampText = tmpV + ": " + GetVolume(bids, tmpV) + "x" + GetVolume(asks, tmpV) + Environment.NewLine + stampText;
+							levelPrice=key;
+							stampText = key + ": " + GetVolume(bids, key) + "x" + GetVolume(asks, key) + Environment.NewLine + stampText;
 						}
 					}
 					catch (Exception exception)
 					{
-						myBase.Print("!Error:DeltaStamp:" + tmpFloat + " " + exception.Message);
+						myBase.Print("!Error:DeltaStamp:" + levelPrice + " " + exception.Message);
 					}
 					return stampText;
 				}
@@ -608,7 +603,7 @@ namespace NinjaTrader.Indicator {
 			// true whenever enough levels exist.
 			if (bid_list.Count >= BidDecCount)
 			{
-				bool flag = true;
+				bool bidDec = true;
 
 				for (int k = 0; k < BidDecCount - 1; k++)
 				{
@@ -617,16 +612,16 @@ namespace NinjaTrader.Indicator {
 						continue;
 					}
 
-					flag = false;
+					bidDec = false;
 					break;
 				}
-				bidDecSeries.Set(flag);
+				bidDecSeries.Set(bidDec);
 			}
 			
 			askIncSeries.Set(false);
 			if (ask_list.Count >= AskIncCount)
 			{
-				bool flag = true;
+				bool askInc = true;
 
 				// Walks down from the top level with data and compares AskIncCount - 1 adjacent
 				// pairs. Example: 5 levels and a count of 3 compare (3,4) and (2,3). True only if
@@ -638,11 +633,11 @@ namespace NinjaTrader.Indicator {
 						continue;
 					}
 
-					flag = false;
+					askInc = false;
 					break;
 				}
 
-				askIncSeries.Set(flag);
+				askIncSeries.Set(askInc);
 			}
 
 			DrawTextFixed("bardelta", barText, TextPosition.BottomLeft); 
@@ -779,11 +774,9 @@ namespace NinjaTrader.Indicator {
 		private string ListLevels(SortedList<double,int> bids, SortedList<double,int> asks)
 		{
 			listText="";
-			double level;
 			
-			foreach (double key in bids.Keys)
+			foreach (double level in bids.Keys)
 			{
-				level=(double) key;
 				listText = listText + level + ":" + bids[level] + "x" + asks[level] + Environment.NewLine;
 			}
 			return listText;
@@ -926,24 +919,23 @@ namespace NinjaTrader.Indicator {
 			Update();
 			List<double> zones = new List<double>();
 			Dictionary<double, LevelData> dictionary = this.GetBarLevels(currentbar);
-			List<double> list;
-			double floatL;
+			double levelPrice;
 
 			try
 			{
 				int levelSize = 0;
 				int count = 0;
 		
-				int numbarsL = 0;
+				int barsAgo = 0;
 				// Converts the absolute index into the bars-ago offset that Low and High expect.
 				// Example: with 500 bars, index 495 gives 500 - 495 - 1 = 4.
-				numbarsL=BarsArray[0].Count-currentbar-1;
+				barsAgo=BarsArray[0].Count-currentbar-1;
 			
-				for (floatL = Low[numbarsL]; floatL < High[numbarsL] + TickSize; floatL += TickSize)
+				for (levelPrice = Low[barsAgo]; levelPrice < High[barsAgo] + TickSize; levelPrice += TickSize)
 				{
-					floatL = Instrument.MasterInstrument.Round2TickSize(floatL);
+					levelPrice = Instrument.MasterInstrument.Round2TickSize(levelPrice);
 
-					if (!dictionary.ContainsKey(floatL))
+					if (!dictionary.ContainsKey(levelPrice))
 					{
 						continue;
 					}
@@ -952,12 +944,12 @@ namespace NinjaTrader.Indicator {
 					{
 						case "ask":
 						{
-							levelSize = (dictionary[floatL]).askBlock;
+							levelSize = (dictionary[levelPrice]).askBlock;
 							break;
 						}
 						case "bid":
 						{
-							levelSize = (dictionary[floatL]).bidBlock;
+							levelSize = (dictionary[levelPrice]).bidBlock;
 							break;
 						}
 					}
@@ -969,31 +961,30 @@ namespace NinjaTrader.Indicator {
 						// A zone size of 1 reports every qualifying level on its own.
 						if (1 == zoneSize)
 						{
-							zones.Add(floatL);
+							zones.Add(levelPrice);
 						}
 						else
 						{
-							double floatV;
-							for (floatV = (floatL + TickSize); floatV < High[numbarsL] + TickSize; floatV += TickSize)
+							double nextPrice;
+							for (nextPrice = (levelPrice + TickSize); nextPrice < High[barsAgo] + TickSize; nextPrice += TickSize)
 							{
-								floatV = Instrument.MasterInstrument.Round2TickSize(floatV);
+								nextPrice = Instrument.MasterInstrument.Round2TickSize(nextPrice);
 								// A tick with no recorded trades ends the run, so zones only cover
 								// unbroken levels.
-								if (!dictionary.ContainsKey(floatV))
+								if (!dictionary.ContainsKey(nextPrice))
 								{
 									break;
 								}
-								string sideL = side;							
-								switch (sideL)
+								switch (side)
 								{
 									case "ask":
 									{
-										levelSize = (dictionary[floatV]).askBlock;	
+										levelSize = (dictionary[nextPrice]).askBlock;	
 										break;
 									}
 									case "bid":
 									{
-										levelSize = (dictionary[floatV]).bidBlock;
+										levelSize = (dictionary[nextPrice]).bidBlock;
 										break;
 									}
 								}
@@ -1007,21 +998,19 @@ namespace NinjaTrader.Indicator {
 									// The run's start price is reported. Runs starting at the
 									// following levels are checked again, so overlapping zones are
 									// each listed.
-									zones.Add(floatL);
+									zones.Add(levelPrice);
 									break;
 								}
 							}
 						}
 					}
 				}
-				list = zones;
 			}
 			catch (Exception)
 			{
-				list = zones;
 			}
 
-			return list;
+			return zones;
 		}
 		
 		/// <summary>
@@ -1032,26 +1021,26 @@ namespace NinjaTrader.Indicator {
 		{
 			Update();
 			
-			List<double> iceberg = new List<double>();
+			List<double> stacks = new List<double>();
 			Dictionary<double, LevelData> dictionary = this.GetBarLevels(currentbar);
 			int levelSize = 0;
 			int count = 0;
 			
-			bool flag=false;
+			bool imbalanced=false;
 			string key;
 			
-			double floatL;
-			double floatV;
+			double levelPrice;
+			double nextPrice;
 			
-			int numbarsL = 0;
-			numbarsL=BarsArray[0].Count-currentbar-1;
+			int barsAgo = 0;
+			barsAgo=BarsArray[0].Count-currentbar-1;
 			
 			try
 			{
-			for (floatL = Low[numbarsL]; floatL < High[numbarsL] + TickSize; floatL += TickSize)
+			for (levelPrice = Low[barsAgo]; levelPrice < High[barsAgo] + TickSize; levelPrice += TickSize)
 			{
-				floatL = Instrument.MasterInstrument.Round2TickSize(floatL);
-				if (!dictionary.ContainsKey(floatL))
+				levelPrice = Instrument.MasterInstrument.Round2TickSize(levelPrice);
+				if (!dictionary.ContainsKey(levelPrice))
 				{
 					continue;
 				}
@@ -1062,20 +1051,20 @@ namespace NinjaTrader.Indicator {
 				
 					case "ask":
 					{
-						levelSize = dictionary[floatL].ask;
+						levelSize = dictionary[levelPrice].ask;
 						// Flag keys use the same "barIndex-price" format as DeltaList. A level
 						// never flagged counts as not imbalanced.
-						key=currentbar+"-"+floatL;
+						key=currentbar+"-"+levelPrice;
 						
 						
 						if (imbalanceFlags.ContainsKey(key))
 						{
-							flag= imbalanceFlags[key].askImbalance;
+							imbalanced= imbalanceFlags[key].askImbalance;
 						}
 						else
 						{
 							
-							flag=false;
+							imbalanced=false;
 						}
 						
 						
@@ -1084,18 +1073,18 @@ namespace NinjaTrader.Indicator {
 					}
 					case "bid":
 					{
-						levelSize = dictionary[floatL].bid;
-						key=currentbar+"-"+floatL;
+						levelSize = dictionary[levelPrice].bid;
+						key=currentbar+"-"+levelPrice;
 						
 						
 						if (imbalanceFlags.ContainsKey(key))
 						{
-							flag= imbalanceFlags[key].bidImbalance;
+							imbalanced= imbalanceFlags[key].bidImbalance;
 						}
 						else
 						{
 							
-							flag=false;
+							imbalanced=false;
 						}
 					
 						
@@ -1108,40 +1097,39 @@ namespace NinjaTrader.Indicator {
 				}
 	
 
-				if (flag)
+				if (imbalanced)
 				{
 					
 					count = 1;
 					if (1 == stackSize)
 					{
-						iceberg.Add(floatL);
+						stacks.Add(levelPrice);
 					}
 					else
 					{
-						for (floatV = (floatL + TickSize); floatV < High[numbarsL] + TickSize; floatV += TickSize)
+						for (nextPrice = (levelPrice + TickSize); nextPrice < High[barsAgo] + TickSize; nextPrice += TickSize)
 						{
-							floatV = Instrument.MasterInstrument.Round2TickSize(floatV);
-							if (!dictionary.ContainsKey(floatV))
+							nextPrice = Instrument.MasterInstrument.Round2TickSize(nextPrice);
+							if (!dictionary.ContainsKey(nextPrice))
 							{
 								break;
 							}
-							string sideL = side;
-							switch (sideL)
+							switch (side)
 							{
 								case "ask":
 								{
-									levelSize = dictionary[floatV].ask;
-									key=currentbar+"-"+floatV;
+									levelSize = dictionary[nextPrice].ask;
+									key=currentbar+"-"+nextPrice;
 									
 									if (imbalanceFlags.ContainsKey(key)) 
 									{
-										flag= imbalanceFlags[key].askImbalance;
+										imbalanced= imbalanceFlags[key].askImbalance;
 										
 									}
 									else
 									{
 							
-										flag=false;
+										imbalanced=false;
 									}
 									
 									
@@ -1149,25 +1137,25 @@ namespace NinjaTrader.Indicator {
 								}
 								case "bid":
 								{
-									levelSize = dictionary[floatV].bid;
-									key=currentbar+"-"+floatV;
+									levelSize = dictionary[nextPrice].bid;
+									key=currentbar+"-"+nextPrice;
 									
 									if (imbalanceFlags.ContainsKey(key))
 									{
-										flag= imbalanceFlags[key].bidImbalance;
+										imbalanced= imbalanceFlags[key].bidImbalance;
 										
 									}
 									else
 									{
 							
-										flag=false;
+										imbalanced=false;
 									}									
 									
 									break;
 								}
 							
 							}
-							if (levelSize < filterSize || !flag)
+							if (levelSize < filterSize || !imbalanced)
 							{
 								
 								break;
@@ -1175,7 +1163,7 @@ namespace NinjaTrader.Indicator {
 							count++;
 							if (count == stackSize)
 							{
-								iceberg.Add(floatL);
+								stacks.Add(levelPrice);
 								break;
 							}
 						}
@@ -1183,12 +1171,12 @@ namespace NinjaTrader.Indicator {
 				}
 			
 			}
-			return iceberg;
+			return stacks;
 			}
 			
 			catch(Exception)
 			{
-				return iceberg;
+				return stacks;
 			}
 		}
 		
@@ -1302,12 +1290,12 @@ namespace NinjaTrader.Indicator {
 		{
 			Dictionary<double,LevelData> bardata = new Dictionary<double,LevelData>();
 			
-			int numbarsL = 0;
-			numbarsL=BarsArray[0].Count-barNumber-1;
+			int barsAgo = 0;
+			barsAgo=BarsArray[0].Count-barNumber-1;
 			
 			activeBarLines.Clear();
 			activeBarString="";
-			for (double levelPrice = Low[numbarsL]; levelPrice < High[numbarsL] + TickSize; levelPrice = levelPrice + TickSize)
+			for (double levelPrice = Low[barsAgo]; levelPrice < High[barsAgo] + TickSize; levelPrice = levelPrice + TickSize)
 			{
 				levelPrice = Instrument.MasterInstrument.Round2TickSize(levelPrice);
 				
@@ -1381,7 +1369,7 @@ namespace NinjaTrader.Indicator {
 		/// </summary>
 		public class XmlColor
 		{
-			private Color color_0 = Color.Black;
+			private Color color = Color.Black;
 			
 			public XmlColor()
 			{
@@ -1389,17 +1377,17 @@ namespace NinjaTrader.Indicator {
 
 			public XmlColor(Color c)
 			{
-				this.color_0 = c;
+				this.color = c;
 			}
 
 			public Color ToColor()
 			{
-				return this.color_0;
+				return this.color;
 			}
 
 			public void FromColor(Color c)
 			{
-				this.color_0 = c;
+				this.color = c;
 			}
 
 			public static implicit operator Color(MarketDeltaMini.XmlColor x)
@@ -1417,7 +1405,7 @@ namespace NinjaTrader.Indicator {
 			{
 				get
 				{
-					return System.Drawing.ColorTranslator.ToHtml(this.color_0);
+					return System.Drawing.ColorTranslator.ToHtml(this.color);
 				}
 				set
 				{
@@ -1427,16 +1415,16 @@ namespace NinjaTrader.Indicator {
 						// unparsable value falls back to black.
 						if (this.Alpha == 255)
 						{
-							this.color_0 = System.Drawing.ColorTranslator.FromHtml(value);
+							this.color = System.Drawing.ColorTranslator.FromHtml(value);
 						}
 						else
 						{
-							this.color_0 = Color.FromArgb((int)this.Alpha, System.Drawing.ColorTranslator.FromHtml(value));
+							this.color = Color.FromArgb(this.Alpha, System.Drawing.ColorTranslator.FromHtml(value));
 						}
 					}
 					catch (Exception)
 					{
-						this.color_0 = Color.Black;
+						this.color = Color.Black;
 					}
 				}
 			}
@@ -1446,13 +1434,13 @@ namespace NinjaTrader.Indicator {
 			{
 				get
 				{
-					return this.color_0.A;
+					return this.color.A;
 				}
 				set
 				{
-					if (value != this.color_0.A)
+					if (value != this.color.A)
 					{
-						this.color_0 = Color.FromArgb((int)value, this.color_0);
+						this.color = Color.FromArgb(value, this.color);
 					}
 				}
 			}
@@ -1488,11 +1476,11 @@ namespace NinjaTrader.Indicator {
 				// later are not offered until the process restarts.
 				if (soundFiles == null)
 				{
-					object[] objArr = Directory.GetFiles(NinjaTrader.Cbi.Core.InstallDir + @"\sounds\\", "*.wav");
+					string[] files = Directory.GetFiles(NinjaTrader.Cbi.Core.InstallDir + @"\sounds\\", "*.wav");
 					StringCollection col = new StringCollection();
-						for (int i = 0; i < objArr.Length; i++)
+						for (int i = 0; i < files.Length; i++)
 						{
-							col.Add(Path.GetFileName((string) objArr[i]));
+							col.Add(Path.GetFileName(files[i]));
 						}
 					string[] arr = new string[col.Count];
 					col.CopyTo(arr, 0);
