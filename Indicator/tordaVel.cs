@@ -350,7 +350,7 @@ namespace NinjaTrader.Indicator
 
         protected override void Initialize()
         {
-            blockBounce = new IntSeries((Indicator)this);
+            blockBounce = new IntSeries(this);
             MaximumBarsLookBack = MaximumBarsLookBack.Infinite;
             CalculateOnBarClose = false;
             Overlay = true;
@@ -569,10 +569,8 @@ namespace NinjaTrader.Indicator
                         // A zone keyed to the current bar is skipped. The same guard is used when
                         // drawing.
                         if (CurrentBar != key)
-                            foreach (var value in item.Value)
+                            foreach (double price in item.Value)
                             {
-                                double price = (double)value;
-
                                 // alertIndex caps alerts at one sound per bar across all four
                                 // dictionaries. Once a cross has fired on this bar, every other
                                 // level is skipped until CurrentBar moves on.
@@ -604,10 +602,8 @@ namespace NinjaTrader.Indicator
                     {
                         var key = item.Key;
                         if (CurrentBar != key)
-                            foreach (var value in item.Value)
+                            foreach (double price in item.Value)
                             {
-                                double price = (double)value;
-
                                 if (alertIndex != CurrentBar)
                                 {
                                     blockZoneUpperLimit = price + BlockFrame * TickSize + (BlockZoneHeight - 1) * TickSize;
@@ -634,10 +630,8 @@ namespace NinjaTrader.Indicator
                     {
                         var key = item.Key;
                         if (CurrentBar != key)
-                            foreach (var value in item.Value)
+                            foreach (double price in item.Value)
                             {
-                                double price = (double)value;
-
                                 if (alertIndex != CurrentBar)
                                 {
                                     // Stacked zones use the stacked frame and the stacked level
@@ -661,10 +655,8 @@ namespace NinjaTrader.Indicator
                     {
                         var key = item.Key;
                         if (CurrentBar != key)
-                            foreach (var value in item.Value)
+                            foreach (double price in item.Value)
                             {
-                                double price = (double)value;
-
                                 if (alertIndex != CurrentBar)
                                 {
                                     blockZoneUpperLimit = price + StackedFrame * TickSize + (stackedLevels - 1) * TickSize;
@@ -714,9 +706,8 @@ namespace NinjaTrader.Indicator
                                 // The left edge comes from the bar the zone was made on, so the
                                 // box starts at that bar and stretches to the right.
                                 drawingLeftLimitX = ChartControl.GetXByBarIdx(BarsArray[0], key);
-                                foreach (var value in item.Value)
+                                foreach (double price in item.Value)
                                 {
-                                    double price = (double)value;
                                     bool toDraw = true;
 
                                     // version 5.30 as it does not has an indicator available to decide whether the zone is actually developing until the next bar
@@ -734,10 +725,8 @@ namespace NinjaTrader.Indicator
                                             {
                                                 break;
                                             }
-                                            foreach (var itemResult in buyZones[i])
+                                            foreach (double result in buyZones[i])
                                             {
-                                                double result = (double)itemResult;
-
                                                 // Prices are matched with exact double equality.
                                                 // This works only while the levels are the same tick
                                                 // prices produced by the same source.
@@ -786,9 +775,8 @@ namespace NinjaTrader.Indicator
                             if (CurrentBar != key)
                             {
                                 drawingLeftLimitX = ChartControl.GetXByBarIdx(BarsArray[0], key);
-                                foreach (var value in item.Value)
+                                foreach (double price in item.Value)
                                 {
-                                    double price = (double)value;
                                     bool toDraw = true;
 
                                     // version 5.30 as it does not has an indicator available to decide whether the zone is actually developing until the next bar
@@ -803,10 +791,8 @@ namespace NinjaTrader.Indicator
                                             {
                                                 break;
                                             }
-                                            foreach (var itemResult in sellZones[i])
+                                            foreach (double result in sellZones[i])
                                             {
-                                                double result = (double)itemResult;
-
                                                 if (result == price)
                                                 {
                                                     touchedBars++;
@@ -845,9 +831,8 @@ namespace NinjaTrader.Indicator
                             if (CurrentBar != key)
                             {
                                 drawingLeftLimitX = ChartControl.GetXByBarIdx(BarsArray[0], key);
-                                foreach (var value in item.Value)
+                                foreach (double price in item.Value)
                                 {
-                                    double price = (double)value;
                                     bool toDraw = true;
 
                                     // Stacked zones have no width filter, so toDraw is always true
@@ -873,9 +858,8 @@ namespace NinjaTrader.Indicator
                             if (CurrentBar != key)
                             {
                                 drawingLeftLimitX = ChartControl.GetXByBarIdx(BarsArray[0], key);
-                                foreach (var value in item.Value)
+                                foreach (double price in item.Value)
                                 {
-                                    double price = (double)value;
                                     bool toDraw = true;
 
                                     if (toDraw)
@@ -1209,7 +1193,7 @@ namespace NinjaTrader.Indicator
                 set
                 {
                     if (value != theColor.A)
-                        theColor = Color.FromArgb((int)value, theColor);
+                        theColor = Color.FromArgb(value, theColor);
                 }
             }
 
