@@ -22,7 +22,7 @@ namespace NinjaTrader.Indicator
 		#region variables
 		private ToolStripButton btn;
 		private vapStore vap;
-		private ToolStripDropDownItem toolStrip;
+		private ToolStripDropDownItem rectangleMenuItem;
 		private bool drawingVapZone;
 		private vapStore rectVap;
 		private SortedList<double, priceInfo> priceArr;
@@ -65,8 +65,8 @@ namespace NinjaTrader.Indicator
 		private bool alertOnVAPcross;
 		private Dictionary<string, recStore> dicRec = new Dictionary<string, recStore>();
 		private Dictionary<string, vapStore> dicVAP = new Dictionary<string, vapStore>();
-		private SolidBrush b = new SolidBrush(Color.Blue);
-		private SolidBrush r = new SolidBrush(Color.Red);
+		private SolidBrush vapBrush = new SolidBrush(Color.Blue);
+		private SolidBrush valueAreaBrush = new SolidBrush(Color.Red);
 		private Pen profilePen = new Pen(Color.Blue);
 		private Pen maxPen = new Pen(Color.Blue);
 		private Color valueAreaColor = Color.OrangeRed;
@@ -161,7 +161,7 @@ namespace NinjaTrader.Indicator
 					{
 						if (menuItem.Name == "mnuRectangle")
 						{
-							toolStrip = menuItem as ToolStripDropDownItem;
+							rectangleMenuItem = menuItem as ToolStripDropDownItem;
 						}
 					}
 					break;
@@ -175,9 +175,9 @@ namespace NinjaTrader.Indicator
 			// until the cursor returns to the arrow.
 			drawingVapZone = true;
 			btn.Checked = true;
-			if(toolStrip != null)
+			if(rectangleMenuItem != null)
 			{
-				toolStrip.PerformClick();
+				rectangleMenuItem.PerformClick();
 			}
 		}
 
@@ -201,7 +201,6 @@ namespace NinjaTrader.Indicator
 				// Dropping the tag from both dictionaries stops the zone from being drawn.
 				if (dicRec.ContainsKey(chartObject.Tag.ToString()))
 				{
-					recStore r = dicRec[rec.Tag.ToString()];
 					dicRec.Remove(rec.Tag.ToString());
 					dicVAP.Remove(rec.Tag.ToString());
 				}
@@ -245,9 +244,6 @@ namespace NinjaTrader.Indicator
 						rec.EndY = rectVap.vapItem.Keys[0];
 					}
 				}
-
-				int t = BarsArray[1].GetBar(rec.StartTime);
-				int endBar = BarsArray[1].GetBar(rec.EndTime);
 			}
 		}
 		
@@ -283,16 +279,17 @@ namespace NinjaTrader.Indicator
 			int zoneStartBar = BarsArray[1].GetBar(startTimeAdjusted);
 			int zoneEndBar = BarsArray[1].GetBar(endTimeIn);
 			
-			// Converts tick bar indexes to bars-ago values. The loop below covers bars-ago from c
-			// up to, but not including, startBarsAgoTick. For example, 10000 ticks with the end at
-			// index 9000 and the start at 8000 gives 998 to 1997, which is 1000 ticks.
-			int c = BarsArray[1].Count - zoneEndBar - 2;
+			// Converts tick bar indexes to bars-ago values. The loop below covers bars-ago from
+			// endBarsAgoTick up to, but not including, startBarsAgoTick. For example, 10000 ticks
+			// with the end at index 9000 and the start at 8000 gives 998 to 1997, which is 1000
+			// ticks.
+			int endBarsAgoTick = BarsArray[1].Count - zoneEndBar - 2;
 			int startBarsAgoTick = BarsArray[1].Count - zoneStartBar - 2;
 	
 			double vol = 0;
 			double price = 0;
 			
-			for (int i = c; i < startBarsAgoTick; i++)
+			for (int i = endBarsAgoTick; i < startBarsAgoTick; i++)
 			{
 				price = Closes[1][i];
 				vol = Volumes[1][i];
@@ -330,7 +327,7 @@ namespace NinjaTrader.Indicator
 		private void calcValueArea(vapStore vapInfo)
 		{
 			int smallest = 0;
-			int ind2 = int.MaxValue;
+			int fewestRows = int.MaxValue;
 			// Value Area
 			
 			SortedDictionary<decimal, int> combinations = new SortedDictionary<decimal, int>();
@@ -348,41 +345,41 @@ namespace NinjaTrader.Indicator
 			
 				// The threshold the run must exceed. For example, a total of 2500 with levelVA 70
 				// gives 25 * 70 = 1750.
-				double pcent = ( vapInfo.totalVolume / 100) * levelVA;
+				double levelVolume = ( vapInfo.totalVolume / 100) * levelVA;
 				double runVol;
 	       
 				for ( int i = 0; i < vapInfo.vapItem.Count; ++i )
 				{
 					runVol = 0;
-					int ind = 0;
-					bool L0Done = false;
+					int rows = 0;
+					bool passedLevel = false;
 		   		
-					// ind counts the rows added while the running sum stays at or under pcent. The
-					// row that tips it over is not counted.
+					// rows counts the rows added while the running sum stays at or under
+					// levelVolume. The row that tips it over is not counted.
 					for (int j=i; j < vapInfo.vapItem.Count; ++j)
 					{
 						runVol += vapInfo.vapItem.Values[j].volume;
 		   			
-						if ( !(runVol <= pcent) )
+						if ( !(runVol <= levelVolume) )
 						{
-							L0Done = true;
+							passedLevel = true;
 							break;
 						}
 			
-						ind = ind + 1;
+						rows = rows + 1;
 					}
 				
 					// The strict comparison means that among equally short runs, the lowest-priced
 					// start wins.
-					if ( L0Done && ind < ind2 )
+					if ( passedLevel && rows < fewestRows )
 					{
-						ind2 = ind;
+						fewestRows = rows;
 						smallest = i;
 					}
 				
-					if (L0Done)
+					if (passedLevel)
 					{
-						combinations.Add(Convert.ToDecimal(vapInfo.vapItem.Keys[i]), ind);
+						combinations.Add(Convert.ToDecimal(vapInfo.vapItem.Keys[i]), rows);
 					}
 				}
 	       
@@ -393,20 +390,20 @@ namespace NinjaTrader.Indicator
 			
 				int k = smallest;
 				// Marks rows from the chosen start up to and including the row whose volume pushes
-				// the sum past pcent. If the sum never passes pcent, k runs to Count and every row
-				// from the start is marked.
+				// the sum past levelVolume. If the sum never passes levelVolume, k runs to Count and
+				// every row from the start is marked.
 				for (; k < vapInfo.vapItem.Count; ++k)
 				{
 					runVol = runVol + vapInfo.vapItem.Values[k].volume;
 					vapInfo.vapItem.Values[k].valueArea = true;
-					if (runVol > pcent)
+					if (runVol > levelVolume)
 					{
 						break;
 					}
 				}
 	
-				// After the break, k is the row that crossed pcent, the value area's top row, and
-				// it takes the high flag. Without a break it goes on the last row.
+				// After the break, k is the row that crossed levelVolume, the value area's top row,
+				// and it takes the high flag. Without a break it goes on the last row.
 				vapInfo.vapItem.Values[Math.Min(k, vapInfo.vapItem.Count - 1)].high = true;
 			}
 			catch(Exception fault)
@@ -545,8 +542,8 @@ namespace NinjaTrader.Indicator
 						// Bar style.
 						rowNextY = ChartControl.GetYByValue(BarsArray[0], info.Key + TickSize);
 						
-						b.Color = Color.FromArgb(vapColorAlpha, vapColor);
-						r.Color = Color.FromArgb(valueAreaColorAlpha, valueAreaColor);
+						vapBrush.Color = Color.FromArgb(vapColorAlpha, vapColor);
+						valueAreaBrush.Color = Color.FromArgb(valueAreaColorAlpha, valueAreaColor);
 						profilePen.Color = plotVAoutline.Pen.Color;
 						profilePen.DashStyle = plotVAoutline.Pen.DashStyle;
 						profilePen.Width = plotVAoutline.Pen.Width;
@@ -582,7 +579,7 @@ namespace NinjaTrader.Indicator
 								}
 								else
 								{
-									profilePen.Color = b.Color;
+									profilePen.Color = vapBrush.Color;
 									if (info.Value.valueArea)
 									{
 										profilePen.Color = valueAreaColor;
@@ -733,7 +730,7 @@ namespace NinjaTrader.Indicator
 						path.AddLine(prevX, prevY, sideX, prevY);
 						path.AddLine(sideX, prevY, sideX, firstY);
 						path.AddLine(sideX, firstY, firstX, firstY);
-						graphics.FillPath(b, path);
+						graphics.FillPath(vapBrush, path);
 						profilePen.Color = plotVAoutline.Pen.Color;
 						graphics.DrawPath(profilePen, path);
 						profilePen.Color = valueAreaColor;
@@ -746,7 +743,7 @@ namespace NinjaTrader.Indicator
 						vaPath.AddLine(vaEndX, vaEndY, sideX, vaEndY);
 						vaPath.AddLine(sideX, vaEndY, sideX, vaStartY);
 						vaPath.AddLine(sideX, vaStartY, vaStartX, vaStartY);
-						graphics.FillPath(r, vaPath);
+						graphics.FillPath(valueAreaBrush, vaPath);
 						graphics.DrawLine(vpocPen, vpocX1, vpocY1, vpocX2, vpocY2);
 					}
 					path.Dispose();
@@ -1206,7 +1203,7 @@ namespace NinjaTrader.Indicator
 				try
 				{
 					System.Threading.Thread.Sleep(500);
-					ind.Print("Rec is in:" + chartControl_0.ChartObjects.Contains(removeRec));
+					ind.Print("Rec is in:" + chartControl.ChartObjects.Contains(removeRec));
 				}
 				catch(Exception e)
 				{
@@ -1215,14 +1212,14 @@ namespace NinjaTrader.Indicator
 			}
 
 			public IndicatorBase ind;
-			public ChartControl chartControl_0;
+			public ChartControl chartControl;
 			public ChartObject removeRec;
 		}
 
 		// Attribute that takes care of color conversion in xml serialization
 		public class XmlColor
 		{
-			private Color color_0 = Color.Black;
+			private Color color = Color.Black;
 
 			public XmlColor()
 			{
@@ -1230,17 +1227,17 @@ namespace NinjaTrader.Indicator
 
 			public XmlColor(Color c)
 			{
-				color_0 = c;
+				color = c;
 			}
 
 			public Color ToColor()
 			{
-				return color_0;
+				return color;
 			}
 
 			public void FromColor(Color c)
 			{
-				color_0 = c;
+				color = c;
 			}
 
 			public static implicit operator Color(XmlColor x)
@@ -1258,7 +1255,7 @@ namespace NinjaTrader.Indicator
 			{
 				get
 				{
-					return ColorTranslator.ToHtml(color_0);
+					return ColorTranslator.ToHtml(color);
 				}
 				// Parsing keeps the alpha already held, and a string that fails to parse falls
 				// back to black.
@@ -1267,13 +1264,13 @@ namespace NinjaTrader.Indicator
 					try
 					{
 						if (Alpha == 255)
-							color_0 = ColorTranslator.FromHtml(value);
+							color = ColorTranslator.FromHtml(value);
 						else
-							color_0 = Color.FromArgb(Alpha, ColorTranslator.FromHtml(value));
+							color = Color.FromArgb(Alpha, ColorTranslator.FromHtml(value));
 					}
 					catch (Exception)
 					{
-						color_0 = Color.Black;
+						color = Color.Black;
 					}
 				}
 			}
@@ -1283,12 +1280,12 @@ namespace NinjaTrader.Indicator
 			{
 				get
 				{
-					return color_0.A;
+					return color.A;
 				}
 				set
 				{
-					if (value != color_0.A)
-						color_0 = Color.FromArgb(value, color_0);
+					if (value != color.A)
+						color = Color.FromArgb(value, color);
 				}
 			}
 
