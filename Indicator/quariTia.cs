@@ -28,12 +28,12 @@ namespace NinjaTrader.Indicator
     {
         private List<vapStore> vaps = new List<vapStore>();
         private vapStore currentVap;
-        private int oldBar = 0;
-        private bool isHistorical = false;
-        private int oldBar0 = 0;
+        private int lastPeriodBar = 0;
+        private bool takePeriodChange = false;
+        private int lastMarkerBar = 0;
         private int[] alerted;
         private double lastClosePriceOfSecondDataSeries = 0;
-        private Color saveForegroudColor;
+        private Color saveForegroundColor;
         private Color saveDownColor;
         private Color saveUpColor;
         private Color saveBackgroundColor;
@@ -41,13 +41,14 @@ namespace NinjaTrader.Indicator
         private bool displayIt = true;
         private Pen pBorder = new Pen(Color.Blue), pMaxVapH = new Pen(Color.Blue);
         private SolidBrush sbProfile = new SolidBrush(Color.Blue), sbHeat = new SolidBrush(Color.Red);
-        private int xI, y2, y3, yx3, x0, wx, yx1, yx2, zYh, zYl;
-        private SortedList<double, VolPack> sla = null;
-        private int redRed, redBlue, accX;
+        private int profileX, priceY, rowNextY, rowY, barEndX, sideX;
+        private int zoneStartX, zoneEndX, lowPriceY, highPriceY;
+        private SortedList<double, VolPack> levels = null;
+        private int vaStartY, vaStartX, vaEndX;
         private double scalingFactor, scalingFactorAV;
-        private int ln3;
-        private int ep, sp, ma, acum, excumTop, excumBottom;
-        private int paintIT;
+        private int firstX;
+        private int prevX, prevY, firstY, profileCount, vaEndY, zoneHeight;
+        private int profileIndex;
 
         private string _calculation = "Minutes";
         private string _periodType = "Day";
@@ -60,14 +61,14 @@ namespace NinjaTrader.Indicator
         private bool _drawL = true;
         private bool _hExt = true;
         private bool _lExt = true;
-        private bool _drawPOCline = true;
-        private bool _heatLine = false;
+        private bool _extendVpocLines = true;
+        private bool _extendMaxVapToEndZone = false;
         private bool _drawZoneV = true;
         private bool _drawZoneH = true;
         private bool _curDay = true;
         private bool _heatColor = true;
-        private bool _heatClrFl = false;
-        private string _drawStyleBar = "Bar";
+        private bool _heatColorFill = false;
+        private string _drawStyle = "Bar";
         private string _drawSide = "Left";
         private bool _drawMarkers = true;
         private bool _drawVapNaked = true;
@@ -75,26 +76,26 @@ namespace NinjaTrader.Indicator
         private int _numberOfMarkers = 1;
         private bool _conLine = true;
         private bool _markerLineColor = true;
-        private Color _dColor = Color.DodgerBlue;
+        private Color _vapColor = Color.DodgerBlue;
         private Color _valueAreaColor = Color.OrangeRed;
-        private int alpha = 100;
-        private int alpha2 = 100;
+        private int _vapColorAlpha = 100;
+        private int _valueAreaColorAlpha = 100;
         private bool _alertPricesMarkers = true;
 
         [XmlIgnore]
-        private Plot _vvol = new Plot(new Pen(Color.LimeGreen, 1), "vapOutline");
+        private Plot _vapOutline = new Plot(new Pen(Color.LimeGreen, 1), "vapOutline");
         [XmlIgnore]
-        private Plot _vlin = new Plot(new Pen(Color.LightSkyBlue, 1), "zoneLine");
+        private Plot _zoneLines = new Plot(new Pen(Color.LightSkyBlue, 1), "zoneLine");
         [XmlIgnore]
-        private Plot _vmax = new Plot(new Pen(Color.Blue, 2), "maxvap");
+        private Plot _maxVap = new Plot(new Pen(Color.Blue, 2), "maxvap");
         [XmlIgnore]
         private Plot _vpoc = new Plot(new Pen(Color.Brown, 2), "historicalVPOC");
         [XmlIgnore]
         private Plot _nvpoc = new Plot(new Pen(Color.DarkOrange, 2), "nakedVPOC");
         [XmlIgnore]
-        private Plot _h = new Plot(new Pen(Color.DarkOrange, 2), "VAHigh");
+        private Plot _vaHigh = new Plot(new Pen(Color.DarkOrange, 2), "VAHigh");
         [XmlIgnore]
-        private Plot _l = new Plot(new Pen(Color.DarkOrange, 2), "VALow");
+        private Plot _vaLow = new Plot(new Pen(Color.DarkOrange, 2), "VALow");
         private bool _alertVAPcross = false;
         private string _alertSound = "Alert4.wav";
 
@@ -108,7 +109,7 @@ namespace NinjaTrader.Indicator
             {
                 for (i = 0; i < _numberOfMarkers; i++)
                 {
-                    Add(new Plot(_dColor, PlotStyle.Line, "MaxVAP" + i.ToString("00")));
+                    Add(new Plot(_vapColor, PlotStyle.Line, "MaxVAP" + i.ToString("00")));
                 }
             }
 
@@ -161,7 +162,7 @@ namespace NinjaTrader.Indicator
             alerted = new int[Math.Max(1, _numberOfMarkers)];
             ChartControl.HorizontalGridLines = false;
             ChartControl.VerticalGridLines = false;
-            pMaxVapH = (Pen)_vmax.Pen.Clone();
+            pMaxVapH = (Pen)_maxVap.Pen.Clone();
 
             // Plot 0 keeps VapColor (set at the end), and the plots for earlier profiles take the
             // historical VPOC pen.
@@ -173,45 +174,45 @@ namespace NinjaTrader.Indicator
             }
 
             ToolStrip ts = ChartControl.Controls["tsrTool"] as ToolStrip;
-            ToolStripSeparator s3 = new ToolStripSeparator();
+            ToolStripSeparator separator = new ToolStripSeparator();
             // Every toolbar item added here has a name starting with "ncat3", and OnTermination
             // removes exactly those.
-            s3.Name = "ncat3Sep";
-            ToolStripSplitButton s32 = new ToolStripSplitButton("VAP off");
-            s32.Name = "ncat3Button";
-            s32.ButtonClick += new EventHandler(P3_Click);
+            separator.Name = "ncat3Sep";
+            ToolStripSplitButton vapButton = new ToolStripSplitButton("VAP off");
+            vapButton.Name = "ncat3Button";
+            vapButton.ButtonClick += new EventHandler(VapButton_Click);
             // add drop down items to the button
-            ToolStripMenuItem st2 = new ToolStripMenuItem("Current Day");
-            st2.Checked = _curDay;
-            st2.Click += new EventHandler(DrawDay_Click);
-            s32.DropDownItems.Add(st2);
+            ToolStripMenuItem currentDayItem = new ToolStripMenuItem("Current Day");
+            currentDayItem.Checked = _curDay;
+            currentDayItem.Click += new EventHandler(DrawDay_Click);
+            vapButton.DropDownItems.Add(currentDayItem);
             // add drop down items to the button
-            ToolStripMenuItem st3 = new ToolStripMenuItem("Regular VPOC");
-            st3.Checked = _conLine;
-            st3.Click += new EventHandler(DrawHistorial_Click);
-            s32.DropDownItems.Add(st3);
+            ToolStripMenuItem regularVpocItem = new ToolStripMenuItem("Regular VPOC");
+            regularVpocItem.Checked = _conLine;
+            regularVpocItem.Click += new EventHandler(DrawHistorical_Click);
+            vapButton.DropDownItems.Add(regularVpocItem);
             // add drop down items to the button
-            ToolStripMenuItem st4 = new ToolStripMenuItem("Naked VPOC");
-            st4.Checked = _drawVapNaked;
-            st4.Click += new EventHandler(DrawNakedVapOutput_Click);
-            s32.DropDownItems.Add(st4);
+            ToolStripMenuItem nakedVpocItem = new ToolStripMenuItem("Naked VPOC");
+            nakedVpocItem.Checked = _drawVapNaked;
+            nakedVpocItem.Click += new EventHandler(DrawNakedVapOutput_Click);
+            vapButton.DropDownItems.Add(nakedVpocItem);
             // add drop down items to the button
-            ToolStripMenuItem st5 = new ToolStripMenuItem("VA Lines");
-            st5.Checked = _drawVaL;
-            st5.Click += new EventHandler(DrawVALines_Click);
-            s32.DropDownItems.Add(st5);
-            ToolStripSeparator s33 = new ToolStripSeparator();
-            s33.Name = "ncat3Sep2";
-            ToolStripButton s64 = new ToolStripButton("Bars off");
-            s64.Name = "ncat3Button2";
-            s64.Click += new EventHandler(P4_Click);
-            ts.Items.Add(s3);
-            ts.Items.Add(s32);
-            ts.Items.Add(s33);
-            ts.Items.Add(s64);
+            ToolStripMenuItem vaLinesItem = new ToolStripMenuItem("VA Lines");
+            vaLinesItem.Checked = _drawVaL;
+            vaLinesItem.Click += new EventHandler(DrawVALines_Click);
+            vapButton.DropDownItems.Add(vaLinesItem);
+            ToolStripSeparator barsSeparator = new ToolStripSeparator();
+            barsSeparator.Name = "ncat3Sep2";
+            ToolStripButton barsButton = new ToolStripButton("Bars off");
+            barsButton.Name = "ncat3Button2";
+            barsButton.Click += new EventHandler(BarsButton_Click);
+            ts.Items.Add(separator);
+            ts.Items.Add(vapButton);
+            ts.Items.Add(barsSeparator);
+            ts.Items.Add(barsButton);
 
             if (_numberOfMarkers > 0)
-                Plots[0].Pen.Color = _dColor;
+                Plots[0].Pen.Color = _vapColor;
         }
 
         /// <summary>
@@ -220,15 +221,15 @@ namespace NinjaTrader.Indicator
         /// </summary>
         private void DrawVALines_Click(object sender, EventArgs e)
         {
-            ToolStripMenuItem s33 = sender as ToolStripMenuItem;
+            ToolStripMenuItem item = sender as ToolStripMenuItem;
             if (_drawVaL)
             {
-                s33.Checked = false;
+                item.Checked = false;
                 _drawVaL = false;
             }
             else
             {
-                s33.Checked = true;
+                item.Checked = true;
                 _drawVaL = true;
             }
             ChartControl.Refresh();
@@ -236,31 +237,31 @@ namespace NinjaTrader.Indicator
 
         private void DrawNakedVapOutput_Click(object sender, EventArgs e)
         {
-            ToolStripMenuItem s33 = sender as ToolStripMenuItem;
+            ToolStripMenuItem item = sender as ToolStripMenuItem;
             if (_drawVapNaked)
             {
-                s33.Checked = false;
+                item.Checked = false;
                 _drawVapNaked = false;
             }
             else
             {
-                s33.Checked = true;
+                item.Checked = true;
                 _drawVapNaked = true;
             }
             ChartControl.Refresh();
         }
 
-        private void DrawHistorial_Click(object sender, EventArgs e)
+        private void DrawHistorical_Click(object sender, EventArgs e)
         {
-            ToolStripMenuItem s33 = sender as ToolStripMenuItem;
+            ToolStripMenuItem item = sender as ToolStripMenuItem;
             if (_conLine)
             {
-                s33.Checked = false;
+                item.Checked = false;
                 _conLine = false;
             }
             else
             {
-                s33.Checked = true;
+                item.Checked = true;
                 _conLine = true;
             }
             ChartControl.Refresh();
@@ -268,31 +269,31 @@ namespace NinjaTrader.Indicator
 
         private void DrawDay_Click(object sender, EventArgs e)
         {
-            ToolStripMenuItem s33 = sender as ToolStripMenuItem;
+            ToolStripMenuItem item = sender as ToolStripMenuItem;
             if (_curDay)
             {
-                s33.Checked = false;
+                item.Checked = false;
                 _curDay = false;
             }
             else
             {
-                s33.Checked = true;
+                item.Checked = true;
                 _curDay = true;
             }
             ChartControl.Refresh();
         }
 
-        private void P4_Click(object sender, EventArgs e)
+        private void BarsButton_Click(object sender, EventArgs e)
         {
-            ToolStripButton s33 = sender as ToolStripButton;
+            ToolStripButton button = sender as ToolStripButton;
             // The label text holds the state. The " off" suffix means clicking hides the bars, and
             // the button then reads " on".
-            if (s33.Text.EndsWith("off"))
+            if (button.Text.EndsWith("off"))
             {
-                s33.Text = s33.Text.Replace(" off", " on");
+                button.Text = button.Text.Replace(" off", " on");
                 // The chart's own colors are saved before being cleared, so the " on" branch and
                 // Dispose can put them back.
-                saveForegroudColor = ChartControl.ChartStyle.Pen.Color;
+                saveForegroundColor = ChartControl.ChartStyle.Pen.Color;
                 saveBackgroundColor = ChartControl.ChartStyle.Pen2.Color;
                 saveUpColor = ChartControl.UpColor;
                 saveDownColor = ChartControl.DownColor;
@@ -305,10 +306,10 @@ namespace NinjaTrader.Indicator
                 saveFlag = true;
                 ChartControl.Refresh();
             }
-            else if (s33.Text.EndsWith("on"))
+            else if (button.Text.EndsWith("on"))
             {
-                s33.Text = s33.Text.Replace(" on", " off");
-                ChartControl.ChartStyle.Pen.Color = saveForegroudColor;
+                button.Text = button.Text.Replace(" on", " off");
+                ChartControl.ChartStyle.Pen.Color = saveForegroundColor;
                 ChartControl.ChartStyle.Pen2.Color = saveBackgroundColor;
                 ChartControl.UpColor = saveUpColor;
                 ChartControl.DownColor = saveDownColor;
@@ -316,20 +317,20 @@ namespace NinjaTrader.Indicator
             }
         }
 
-        private void P3_Click(object sender, EventArgs e)
+        private void VapButton_Click(object sender, EventArgs e)
         {
-            ToolStripSplitButton s33 = sender as ToolStripSplitButton;
+            ToolStripSplitButton button = sender as ToolStripSplitButton;
             // Here too the label holds the state. Clicking " off" stops all profile painting until
             // the next click.
-            if (s33.Text.EndsWith("off"))
+            if (button.Text.EndsWith("off"))
             {
-                s33.Text = s33.Text.Replace(" off", " on");
+                button.Text = button.Text.Replace(" off", " on");
                 displayIt = false;
                 ChartControl.Refresh();
             }
-            else if (s33.Text.EndsWith("on"))
+            else if (button.Text.EndsWith("on"))
             {
-                s33.Text = s33.Text.Replace(" on", " off");
+                button.Text = button.Text.Replace(" on", " off");
                 displayIt = true;
                 ChartControl.Refresh();
             }
@@ -412,20 +413,20 @@ namespace NinjaTrader.Indicator
                     // On historical data every period change is taken. In real time a change
                     // counts only once the primary bar's time has reached the previous period
                     // bar's time, as on history.
-                    isHistorical = false;
+                    takePeriodChange = false;
                     if (Historical)
-                        isHistorical = true;
+                        takePeriodChange = true;
                     else if (CurrentBars[1] > 0 && Time[0] >= Times[1][1])
-                        isHistorical = true;
+                        takePeriodChange = true;
 
                     // A change in the period series' bar index closes the running profile at the
                     // current primary bar and opens the next one there. The change is detected on
-                    // primary updates, so profile boundaries always fall on primary bars. oldBar
-                    // starts at 0, so no profile is opened while the period series is still on its
-                    // first bar.
-                    if (oldBar != CurrentBars[1] && isHistorical)
+                    // primary updates, so profile boundaries always fall on primary bars.
+                    // lastPeriodBar starts at 0, so no profile is opened while the period series is
+                    // still on its first bar.
+                    if (lastPeriodBar != CurrentBars[1] && takePeriodChange)
                     {
-                        oldBar = CurrentBars[1];
+                        lastPeriodBar = CurrentBars[1];
                         if (currentVap != null)
                         {
                             currentVap.endBar = CurrentBars[0];
@@ -436,9 +437,9 @@ namespace NinjaTrader.Indicator
                         vaps.Add(currentVap);
                     }
 
-                    if (oldBar0 != CurrentBar && _numberOfMarkers > 0)
+                    if (lastMarkerBar != CurrentBar && _numberOfMarkers > 0)
                     {
-                        oldBar0 = CurrentBar;
+                        lastMarkerBar = CurrentBar;
                         calcMarkers();
                     }
                 }
@@ -500,20 +501,20 @@ namespace NinjaTrader.Indicator
 
         }
 
-        private void RecalculateVA(SortedList<double, VolPack> sla)
+        private void RecalculateVA(SortedList<double, VolPack> levels)
         {
             double sum = 0;
             double range, sumrange;
-            int cnt;
-            int n = 0;
-            int hln = int.MaxValue;
+            int count;
+            int start = 0;
+            int fewestLevels = int.MaxValue;
 
-            foreach (VolPack tpv in sla.Values)
+            foreach (VolPack level in levels.Values)
             {
-                sum += tpv.volume;
-                tpv.valueArea = false;
-                tpv.high = false;
-                tpv.low = false;
+                sum += level.volume;
+                level.valueArea = false;
+                level.high = false;
+                level.low = false;
             }
 
             // range is the volume the value area must reach, as a share of the profile total: a
@@ -523,18 +524,18 @@ namespace NinjaTrader.Indicator
             // For each starting level (index 0 is the lowest price), count how many consecutive
             // levels upward fit within range. Only runs that go past range are candidates, and the
             // shortest one wins. Because the comparison is strict, the lowest start wins a tie.
-            for (int i = 0; i < sla.Count; i++)
+            for (int i = 0; i < levels.Count; i++)
             {
                 sumrange = 0;
-                cnt = 0;
+                count = 0;
                 bool exceeded = false;
 
-                for (int j = i; j < sla.Count; j++)
+                for (int j = i; j < levels.Count; j++)
                 {
-                    sumrange += sla.Values[j].volume;
+                    sumrange += levels.Values[j].volume;
 
                     if (sumrange <= range)
-                        cnt++;
+                        count++;
                     else
                     {
                         exceeded = true;
@@ -543,31 +544,31 @@ namespace NinjaTrader.Indicator
                 }
 
                 // A run that reaches the top price without passing range is not a candidate. If no
-                // run passes range, n stays 0 and the area starts at the lowest price.
-                if (!exceeded || cnt >= hln) continue;
+                // run passes range, start stays 0 and the area starts at the lowest price.
+                if (!exceeded || count >= fewestLevels) continue;
 
-                hln = cnt;
-                n = i;
+                fewestLevels = count;
+                start = i;
             }
 
             sumrange = 0;
-            cnt = 0;
-            sla.Values[n].low = true;
+            count = 0;
+            levels.Values[start].low = true;
             int j1;
 
             // The level whose volume pushes the sum past range is still marked valueArea before
             // the loop stops.
-            for (j1 = n; j1 < sla.Count; j1++)
+            for (j1 = start; j1 < levels.Count; j1++)
             {
-                sumrange += sla.Values[j1].volume;
-                sla.Values[j1].valueArea = true;
+                sumrange += levels.Values[j1].volume;
+                levels.Values[j1].valueArea = true;
 
                 if (sumrange > range) break;
             }
 
             // high goes on the level where the loop stopped, the value area's top, or on the top
             // level if the loop ran out.
-            sla.Values[Math.Min(j1, sla.Count - 1)].high = true;
+            levels.Values[Math.Min(j1, levels.Count - 1)].high = true;
         }
 
         private bool crossTest(double crossVal)
@@ -582,8 +583,8 @@ namespace NinjaTrader.Indicator
 
         private void calcMarkers()
         {
-            int jj = 1;
-            int ii = 0;
+            int plotIndex = 1;
+            int vapIndex = 0;
             try
             {
                 if (Values.Length > 1)
@@ -591,19 +592,19 @@ namespace NinjaTrader.Indicator
                         if (vaps.Count > 1)
                         {
                             // Earlier profiles fill plots 1 and up, newest first. With 3 markers
-                            // and 5 profiles, ii = 3 goes to plot 1 and ii = 2 to plot 2, then the
-                            // loop stops at ii = 1. That leaves NumberOfMarkers - 1 earlier
-                            // profiles, never vaps[0] after the first pass.
-                            ii = vaps.Count - 2;
+                            // and 5 profiles, vapIndex 3 goes to plot 1 and vapIndex 2 to plot 2,
+                            // then the loop stops at vapIndex 1. That leaves NumberOfMarkers - 1
+                            // earlier profiles, never vaps[0] after the first pass.
+                            vapIndex = vaps.Count - 2;
                             do
                             {
                                 // Clearing the previous bar's value leaves the level only on the
                                 // newest bar.
-                                Values[jj].Reset(1);
-                                Values[jj].Set(vaps[ii].maxVolPrice);
-                                jj++;
-                                ii--;
-                            } while (ii > vaps.Count - 1 - _numberOfMarkers && ii > 0);
+                                Values[plotIndex].Reset(1);
+                                Values[plotIndex].Set(vaps[vapIndex].maxVolPrice);
+                                plotIndex++;
+                                vapIndex--;
+                            } while (vapIndex > vaps.Count - 1 - _numberOfMarkers && vapIndex > 0);
                         }
             }
             catch (Exception ex)
@@ -647,102 +648,102 @@ namespace NinjaTrader.Indicator
                 // them.
                 base.Plot(graphics, bounds, min, max);
                 if (!displayIt) return;
-                paintIT = 0;
-                acum = 0;
+                profileIndex = 0;
+                profileCount = 0;
 
                 foreach (vapStore vap in vaps)
                 {
                     // With ShowCurrentDay off, the last, still-open profile is skipped: with 4
-                    // profiles the loop stops when acum reaches 3.
+                    // profiles the loop stops when profileCount reaches 3.
                     if (_curDay == false)
                     {
-                        if (acum > vaps.Count - 2) break;
+                        if (profileCount > vaps.Count - 2) break;
                     }
-                    sla = vap.vapItem;
-                    acum++;
+                    levels = vap.vapItem;
+                    profileCount++;
                     // A profile with fewer than two price levels is not painted; it still counts in
-                    // paintIT, and the loop goes on with the next profile.
-                    if (sla.Keys.Count < 2)
+                    // profileIndex, and the loop goes on with the next profile.
+                    if (levels.Keys.Count < 2)
                     {
-                        paintIT++;
+                        profileIndex++;
                         continue;
                     }
                     // Keys[0] is the lowest price and the last key is the highest.
-                    zYh = ChartControl.GetYByValue(BarsArray[0], sla.Keys[0]);
-                    zYl = ChartControl.GetYByValue(BarsArray[0], sla.Keys[sla.Keys.Count - 1]);
-                    yx1 = ChartControl.GetXByBarIdx(BarsArray[0], vap.startBar);
+                    lowPriceY = ChartControl.GetYByValue(BarsArray[0], levels.Keys[0]);
+                    highPriceY = ChartControl.GetYByValue(BarsArray[0], levels.Keys[levels.Keys.Count - 1]);
+                    zoneStartX = ChartControl.GetXByBarIdx(BarsArray[0], vap.startBar);
 
                     // endBar 0 marks the open profile, which runs to the second-to-last primary
                     // bar.
                     if (vap.endBar != 0)
-                        yx2 = ChartControl.GetXByBarIdx(BarsArray[0], vap.endBar);
+                        zoneEndX = ChartControl.GetXByBarIdx(BarsArray[0], vap.endBar);
                     else
-                        yx2 = ChartControl.GetXByBarIdx(BarsArray[0], BarsArray[0].Count - 2);
+                        zoneEndX = ChartControl.GetXByBarIdx(BarsArray[0], BarsArray[0].Count - 2);
 
-                    if (_drawZoneV) graphics.DrawLine(_vlin.Pen, yx1, bounds.Top, yx1, bounds.Bottom);
-                    if (_drawZoneH) graphics.DrawLine(_vlin.Pen, yx1, zYh, yx2, zYh);
-                    if (_drawZoneH) graphics.DrawLine(_vlin.Pen, yx1, zYl, yx2, zYl);
+                    if (_drawZoneV) graphics.DrawLine(_zoneLines.Pen, zoneStartX, bounds.Top, zoneStartX, bounds.Bottom);
+                    if (_drawZoneH) graphics.DrawLine(_zoneLines.Pen, zoneStartX, lowPriceY, zoneEndX, lowPriceY);
+                    if (_drawZoneH) graphics.DrawLine(_zoneLines.Pen, zoneStartX, highPriceY, zoneEndX, highPriceY);
 
-                    excumBottom = zYh - zYl;
+                    zoneHeight = lowPriceY - highPriceY;
 
-                    GraphicsPath gpV = new GraphicsPath();
-                    GraphicsPath gpH = new GraphicsPath();
+                    GraphicsPath path = new GraphicsPath();
+                    GraphicsPath vaPath = new GraphicsPath();
                     bool inValueArea = false;
                     int xEnd;
-                    ep = 0;
-                    sp = 0;
-                    ln3 = 0;
-                    ma = 0;
+                    prevX = 0;
+                    prevY = 0;
+                    firstX = 0;
+                    firstY = 0;
                     // These give per-level alpha in proportion to volume. With alpha 100 and
                     // maxVol 1200, a level of 600 gets 50, and the busiest level gets the full
                     // alpha. Both alpha settings must stay within 0 to 255 for Color.FromArgb.
-                    scalingFactor = alpha / vap.maxVol;
-                    scalingFactorAV = alpha2 / vap.maxVol;
+                    scalingFactor = _vapColorAlpha / vap.maxVol;
+                    scalingFactorAV = _valueAreaColorAlpha / vap.maxVol;
 
-                    // wx is the anchor edge. Rows grow right from the profile start on "Left" and
-                    // left from its end on "Right".
+                    // sideX is the anchor edge. Rows grow right from the profile start on "Left"
+                    // and left from its end on "Right".
                     if (_drawSide == "Left")
-                        wx = yx1;
+                        sideX = zoneStartX;
                     else if (_drawSide == "Right")
-                        wx = yx2;
+                        sideX = zoneEndX;
 
-                    foreach (KeyValuePair<double, VolPack> kvp in sla)
+                    foreach (KeyValuePair<double, VolPack> kvp in levels)
                     {
-                        yx3 = ChartControl.GetYByValue(BarsArray[0], kvp.Key);
-                        y3 = ChartControl.GetYByValue(BarsArray[0], kvp.Key + TickSize);
+                        rowY = ChartControl.GetYByValue(BarsArray[0], kvp.Key);
+                        rowNextY = ChartControl.GetYByValue(BarsArray[0], kvp.Key + TickSize);
 
-                        sbProfile.Color = Color.FromArgb(alpha, _dColor);
-                        pBorder.Color = _vvol.Pen.Color;
-                        pBorder.DashStyle = _vvol.Pen.DashStyle;
-                        pBorder.Width = _vvol.Pen.Width;
+                        sbProfile.Color = Color.FromArgb(_vapColorAlpha, _vapColor);
+                        pBorder.Color = _vapOutline.Pen.Color;
+                        pBorder.DashStyle = _vapOutline.Pen.DashStyle;
+                        pBorder.Width = _vapOutline.Pen.Width;
 
-                        pMaxVapH.Color = _vmax.Pen.Color;
-                        pMaxVapH.Width = _vmax.Pen.Width;
+                        pMaxVapH.Color = _maxVap.Pen.Color;
+                        pMaxVapH.Width = _maxVap.Pen.Width;
 
                         if (_drawSide == "Left")
-                            xI = wx + Convert.ToInt32(kvp.Value.volume * vap.scale);
+                            profileX = sideX + Convert.ToInt32(kvp.Value.volume * vap.scale);
                         else if (_drawSide == "Right")
-                            xI = wx - Convert.ToInt32(kvp.Value.volume * vap.scale);
+                            profileX = sideX - Convert.ToInt32(kvp.Value.volume * vap.scale);
 
-                        y2 = yx3;
+                        priceY = rowY;
 
                         // The first row's tip is remembered so the Line outline can be closed back
                         // to it after the loop.
-                        if (ln3 == 0 && ma == 0)
+                        if (firstX == 0 && firstY == 0)
                         {
-                            ln3 = xI;
-                            ma = y2;
+                            firstX = profileX;
+                            firstY = priceY;
                         }
 
-                        if (_drawStyleBar == "Bar")
+                        if (_drawStyle == "Bar")
                         {
                             // The pen is one tick tall plus a pixel, so adjacent rows touch: a
                             // tick spanning 4 px gives a 5 px pen.
-                            pBorder.Width = Math.Abs(yx3 - y3) + 1;
+                            pBorder.Width = Math.Abs(rowY - rowNextY) + 1;
 
                             if (_heatColor)
                             {
-                                pBorder.Color = Color.FromArgb(Convert.ToInt32(kvp.Value.volume * scalingFactor), _dColor);
+                                pBorder.Color = Color.FromArgb(Convert.ToInt32(kvp.Value.volume * scalingFactor), _vapColor);
                                 if (kvp.Value.valueArea) pBorder.Color = Color.FromArgb(Convert.ToInt32(kvp.Value.volume * scalingFactorAV), _valueAreaColor);
                             }
                             else
@@ -753,10 +754,10 @@ namespace NinjaTrader.Indicator
 
                             pBorder.DashStyle = DashStyle.Solid;
 
-                            x0 = xI;
+                            barEndX = profileX;
                             // With HeatColorFill, each row spans the whole profile width and only
                             // its alpha shows the volume.
-                            if (_heatClrFl)
+                            if (_heatColorFill)
                             {
                                 if (vap.endBar != 0)
                                     xEnd = ChartControl.GetXByBarIdx(BarsArray[0], vap.endBar);
@@ -764,24 +765,24 @@ namespace NinjaTrader.Indicator
                                     xEnd = ChartControl.GetXByBarIdx(BarsArray[0], LastBarIndexPainted);
 
                                 if (_drawSide == "Right")
-                                    x0 = yx1;
+                                    barEndX = zoneStartX;
                                 else
-                                    x0 = xEnd;
+                                    barEndX = xEnd;
                             }
 
-                            graphics.DrawLine(pBorder, wx, yx3, x0, yx3);
+                            graphics.DrawLine(pBorder, sideX, rowY, barEndX, rowY);
 
                             // The busiest row is drawn again with the max-VAP pen, either at row
                             // length or across the whole profile.
                             if (kvp.Value.volume == vap.maxVol)
                             {
-                                pMaxVapH.Width = _vmax.Pen.Width;
+                                pMaxVapH.Width = _maxVap.Pen.Width;
 
-                                if (!_heatLine && !_heatClrFl)
+                                if (!_extendMaxVapToEndZone && !_heatColorFill)
                                 {
                                     pMaxVapH.Width = pBorder.Width;
-                                    pMaxVapH.DashStyle = _vmax.Pen.DashStyle;
-                                    graphics.DrawLine(pMaxVapH, wx, yx3, xI, yx3);
+                                    pMaxVapH.DashStyle = _maxVap.Pen.DashStyle;
+                                    graphics.DrawLine(pMaxVapH, sideX, rowY, profileX, rowY);
                                 }
                                 else
                                 {
@@ -790,89 +791,89 @@ namespace NinjaTrader.Indicator
                                     else
                                         xEnd = ChartControl.GetXByBarIdx(BarsArray[0], LastBarIndexPainted);
 
-                                    pMaxVapH.DashStyle = _vmax.Pen.DashStyle;
-                                    graphics.DrawLine(pMaxVapH, xEnd, y2, yx1, y2);
+                                    pMaxVapH.DashStyle = _maxVap.Pen.DashStyle;
+                                    graphics.DrawLine(pMaxVapH, xEnd, priceY, zoneStartX, priceY);
                                 }
                             }
                         }
-                        else if (_drawStyleBar == "Line")
+                        else if (_drawStyle == "Line")
                         {
                             if (kvp.Value.volume == vap.maxVol)
                             {
-                                if (_heatLine)
+                                if (_extendMaxVapToEndZone)
                                 {
                                     if (_drawSide == "Right")
-                                        xEnd = yx1;
+                                        xEnd = zoneStartX;
                                     else if (vap.endBar != 0)
                                         xEnd = ChartControl.GetXByBarIdx(BarsArray[0], vap.endBar);
                                     else
                                         xEnd = ChartControl.GetXByBarIdx(BarsArray[0], LastBarIndexPainted);
 
-                                    pMaxVapH.DashStyle = _vmax.Pen.DashStyle;
-                                    graphics.DrawLine(pMaxVapH, wx, y2, xEnd, y2);
+                                    pMaxVapH.DashStyle = _maxVap.Pen.DashStyle;
+                                    graphics.DrawLine(pMaxVapH, sideX, priceY, xEnd, priceY);
                                 }
                                 else
                                 {
-                                    pMaxVapH.DashStyle = _vmax.Pen.DashStyle;
-                                    graphics.DrawLine(pMaxVapH, wx, y2, xI, y2);
+                                    pMaxVapH.DashStyle = _maxVap.Pen.DashStyle;
+                                    graphics.DrawLine(pMaxVapH, sideX, priceY, profileX, priceY);
                                 }
                             }
 
-                            // ep and sp hold the previous row's tip. Consecutive tips are joined
-                            // into the outline, and the stretch from the low flag to the high flag
-                            // also goes into the value-area path.
+                            // prevX and prevY hold the previous row's tip. Consecutive tips are
+                            // joined into the outline, and the stretch from the low flag to the
+                            // high flag also goes into the value-area path.
                             if (kvp.Value.low) inValueArea = true;
-                            if (ep != 0 && sp != 0)
+                            if (prevX != 0 && prevY != 0)
                             {
-                                gpV.AddLine(ep, sp, xI, y2);
-                                if (inValueArea) gpH.AddLine(ep, sp, xI, y2);
+                                path.AddLine(prevX, prevY, profileX, priceY);
+                                if (inValueArea) vaPath.AddLine(prevX, prevY, profileX, priceY);
                                 if (kvp.Value.high) inValueArea = false;
                             }
                         }
-                        // acum counts from 1, so VA lines appear only on the last NumberOfVA
-                        // profiles: with 10 profiles and 3 allowed, acum is 8, 9 or 10.
-                        if (_drawVaL && acum > vaps.Count - _numberOfVA)
+                        // profileCount counts from 1, so VA lines appear only on the last NumberOfVA
+                        // profiles: with 10 profiles and 3 allowed, profileCount is 8, 9 or 10.
+                        if (_drawVaL && profileCount > vaps.Count - _numberOfVA)
                         {
                             if (_drawH && kvp.Value.high)
                             {
                                 if (_hExt)
-                                    graphics.DrawLine(_h.Pen, wx, yx3, bounds.Right - 1, yx3);
+                                    graphics.DrawLine(_vaHigh.Pen, sideX, rowY, bounds.Right - 1, rowY);
                                 else
-                                    graphics.DrawLine(_h.Pen, yx2, yx3, yx1, yx3);
+                                    graphics.DrawLine(_vaHigh.Pen, zoneEndX, rowY, zoneStartX, rowY);
                             }
 
                             if (_drawL && kvp.Value.low)
                             {
                                 if (_lExt)
-                                    graphics.DrawLine(_l.Pen, wx, yx3, bounds.Right - 1, yx3);
+                                    graphics.DrawLine(_vaLow.Pen, sideX, rowY, bounds.Right - 1, rowY);
                                 else
-                                    graphics.DrawLine(_l.Pen, yx2, yx3, yx1, yx3);
+                                    graphics.DrawLine(_vaLow.Pen, zoneEndX, rowY, zoneStartX, rowY);
                             }
                         }
                         if (kvp.Value.volume == vap.maxVol)
                         {
                             if (_conLine || _drawVapNaked)
                             {
-                                // paintIT counts from 0, so POC lines appear only on the last
+                                // profileIndex counts from 0, so POC lines appear only on the last
                                 // NumberOfMarkers profiles. The newest one keeps the max-VAP dash
                                 // style.
-                                if (paintIT > vaps.Count - _numberOfMarkers - 1)
+                                if (profileIndex > vaps.Count - _numberOfMarkers - 1)
                                 {
-                                    if (paintIT == vaps.Count - 1)
+                                    if (profileIndex == vaps.Count - 1)
                                     {
-                                        pMaxVapH.DashStyle = _vmax.Pen.DashStyle;
+                                        pMaxVapH.DashStyle = _maxVap.Pen.DashStyle;
                                     }
                                     else
                                     {
                                         pMaxVapH.DashStyle = _vpoc.Pen.DashStyle;
                                     }
                                     pMaxVapH.Width = _vpoc.Pen.Width;
-                                    pMaxVapH.Color = _dColor;
-                                    // vaps.Count - 1 - paintIT maps the newest profile to plot 0
+                                    pMaxVapH.Color = _vapColor;
+                                    // vaps.Count - 1 - profileIndex maps the newest profile to plot 0
                                     // and the one before it to plot 1, matching calcMarkers.
-                                    if (_markerLineColor) pMaxVapH.Color = Plots[vaps.Count - 1 - paintIT].Pen.Color;
-                                    yx2 = ChartControl.GetXByBarIdx(BarsArray[0], LastBarIndexPainted + 1);
-                                    if (_drawPOCline) yx2 = bounds.Right - 1;
+                                    if (_markerLineColor) pMaxVapH.Color = Plots[vaps.Count - 1 - profileIndex].Pen.Color;
+                                    zoneEndX = ChartControl.GetXByBarIdx(BarsArray[0], LastBarIndexPainted + 1);
+                                    if (_extendVpocLines) zoneEndX = bounds.Right - 1;
                                     if (_drawVapNaked)
                                     {
                                         bool lowcl = true;
@@ -889,59 +890,59 @@ namespace NinjaTrader.Indicator
 
                                         if (lowcl == false && highcl == false)
                                         {
-                                            if (_conLine) graphics.DrawLine(pMaxVapH, yx2, yx3, yx1, yx3);
+                                            if (_conLine) graphics.DrawLine(pMaxVapH, zoneEndX, rowY, zoneStartX, rowY);
                                         }
                                         else
                                         {
-                                            Plots[vaps.Count - 1 - paintIT].Pen.Color = _nvpoc.Pen.Color;
+                                            Plots[vaps.Count - 1 - profileIndex].Pen.Color = _nvpoc.Pen.Color;
                                             pMaxVapH.Color = _nvpoc.Pen.Color;
                                             pMaxVapH.Width = _nvpoc.Pen.Width;
                                             pMaxVapH.DashStyle = _nvpoc.Pen.DashStyle;
-                                            graphics.DrawLine(pMaxVapH, yx2, yx3, yx1, yx3);
+                                            graphics.DrawLine(pMaxVapH, zoneEndX, rowY, zoneStartX, rowY);
                                         }
                                     }
                                     else
                                     {
-                                        Plots[vaps.Count - 1 - paintIT].Pen.Color = _vpoc.Pen.Color;
-                                        graphics.DrawLine(pMaxVapH, yx2, yx3, yx1, yx3);
+                                        Plots[vaps.Count - 1 - profileIndex].Pen.Color = _vpoc.Pen.Color;
+                                        graphics.DrawLine(pMaxVapH, zoneEndX, rowY, zoneStartX, rowY);
                                     }
                                 }
                             }
                         }
-                        ep = xI;
-                        sp = y2;
+                        prevX = profileX;
+                        prevY = priceY;
                     }
                     // The outline is closed along the anchor edge back to the first tip, and the
                     // value-area path is closed the same way between its own ends.
-                    if (_drawStyleBar == "Line")
+                    if (_drawStyle == "Line")
                     {
-                        gpV.AddLine(ep, sp, wx, sp);
-                        gpV.AddLine(wx, sp, wx, ma);
-                        gpV.AddLine(wx, ma, ln3, ma);
+                        path.AddLine(prevX, prevY, sideX, prevY);
+                        path.AddLine(sideX, prevY, sideX, firstY);
+                        path.AddLine(sideX, firstY, firstX, firstY);
 
-                        graphics.FillPath(sbProfile, gpV);
-                        pBorder.Color = _vvol.Pen.Color;
-                        graphics.DrawPath(pBorder, gpV);
+                        graphics.FillPath(sbProfile, path);
+                        pBorder.Color = _vapOutline.Pen.Color;
+                        graphics.DrawPath(pBorder, path);
 
                         pBorder.Color = _valueAreaColor;
 
-                        if (gpH.PointCount > 0)
+                        if (vaPath.PointCount > 0)
                         {
-                            redBlue = (int)gpH.PathPoints[0].X;
-                            redRed = (int)gpH.PathPoints[0].Y;
-                            accX = (int)gpH.PathPoints[gpH.PathPoints.Length - 1].X;
-                            excumTop = (int)gpH.PathPoints[gpH.PathPoints.Length - 1].Y;
+                            vaStartX = (int)vaPath.PathPoints[0].X;
+                            vaStartY = (int)vaPath.PathPoints[0].Y;
+                            vaEndX = (int)vaPath.PathPoints[vaPath.PathPoints.Length - 1].X;
+                            vaEndY = (int)vaPath.PathPoints[vaPath.PathPoints.Length - 1].Y;
 
-                            gpH.AddLine(accX, excumTop, wx, excumTop);
-                            gpH.AddLine(wx, excumTop, wx, redRed);
-                            gpH.AddLine(wx, redRed, redBlue, redRed);
+                            vaPath.AddLine(vaEndX, vaEndY, sideX, vaEndY);
+                            vaPath.AddLine(sideX, vaEndY, sideX, vaStartY);
+                            vaPath.AddLine(sideX, vaStartY, vaStartX, vaStartY);
                             sbHeat.Color = _valueAreaColor;
-                            graphics.FillPath(sbHeat, gpH);
+                            graphics.FillPath(sbHeat, vaPath);
                         }
                     }
-                    gpV.Dispose();
-                    gpH.Dispose();
-                    paintIT++;
+                    path.Dispose();
+                    vaPath.Dispose();
+                    profileIndex++;
                 }
             }
             catch (Exception ex)
@@ -957,7 +958,7 @@ namespace NinjaTrader.Indicator
         {
             if (saveFlag)
             {
-                ChartControl.ChartStyle.Pen.Color = saveForegroudColor;
+                ChartControl.ChartStyle.Pen.Color = saveForegroundColor;
                 ChartControl.ChartStyle.Pen2.Color = saveBackgroundColor;
                 ChartControl.UpColor = saveUpColor;
                 ChartControl.DownColor = saveDownColor;
@@ -985,16 +986,16 @@ namespace NinjaTrader.Indicator
         [XmlElement(Type = typeof(XmlColor))]
         public Color VapColor
         {
-            get { return _dColor; }
-            set { _dColor = value; }
+            get { return _vapColor; }
+            set { _vapColor = value; }
         }
 
         [GridCategory("Colors"), Gui.Design.DisplayName("\tVapColorAlpha")]
         [Description("")]
         public int VapColorAlpha
         {
-            get { return alpha; }
-            set { alpha = value; }
+            get { return _vapColorAlpha; }
+            set { _vapColorAlpha = value; }
         }
 
         [GridCategory("Colors"), Gui.Design.DisplayName("\t\tValueAreaColor")]
@@ -1010,8 +1011,8 @@ namespace NinjaTrader.Indicator
         [Description("")]
         public int ValueAreaColorAlpha
         {
-            get { return alpha2; }
-            set { alpha2 = value; }
+            get { return _valueAreaColorAlpha; }
+            set { _valueAreaColorAlpha = value; }
         }
 
         [GridCategory("Parameters")]
@@ -1109,16 +1110,16 @@ namespace NinjaTrader.Indicator
         [Description("")]
         public bool ExtendVPOCLines
         {
-            get { return _drawPOCline; }
-            set { _drawPOCline = value; }
+            get { return _extendVpocLines; }
+            set { _extendVpocLines = value; }
         }
 
         [GridCategory("Parameters")]
         [Description("")]
         public bool ExtendMaxVapToEndZone
         {
-            get { return _heatLine; }
-            set { _heatLine = value; }
+            get { return _extendMaxVapToEndZone; }
+            set { _extendMaxVapToEndZone = value; }
         }
 
         [GridCategory("Parameters")]
@@ -1157,13 +1158,13 @@ namespace NinjaTrader.Indicator
         [Description("")]
         public bool HeatColorFill
         {
-            get { return _heatClrFl; }
+            get { return _heatColorFill; }
             // HeatColorFill and the Line style exclude each other: enabling the fill forces Bar,
             // and choosing Line clears the fill.
             set
             {
-                if (value) _drawStyleBar = "Bar";
-                _heatClrFl = value;
+                if (value) _drawStyle = "Bar";
+                _heatColorFill = value;
             }
         }
 
@@ -1171,12 +1172,12 @@ namespace NinjaTrader.Indicator
         [TypeConverter(typeof(drawConverter))]
         public string DrawStyle
         {
-            get { return _drawStyleBar; }
+            get { return _drawStyle; }
             set
             {
                 if (value == "Line")
-                    _heatClrFl = false;
-                _drawStyleBar = value;
+                    _heatColorFill = false;
+                _drawStyle = value;
             }
         }
 
@@ -1237,24 +1238,24 @@ namespace NinjaTrader.Indicator
         [Editor(typeof(PlotColorEditor), typeof(UITypeEditor))]
         public Plot VAPOutline
         {
-            get { return _vvol; }
-            set { _vvol = value; }
+            get { return _vapOutline; }
+            set { _vapOutline = value; }
         }
 
         [Description(""), GridCategory("Plots")]
         [Editor(typeof(PlotColorEditor), typeof(UITypeEditor))]
         public Plot ZoneLines
         {
-            get { return _vlin; }
-            set { _vlin = value; }
+            get { return _zoneLines; }
+            set { _zoneLines = value; }
         }
 
         [Description(""), GridCategory("Plots")]
         [Editor(typeof(PlotColorEditor), typeof(UITypeEditor))]
         public Plot MaxVap
         {
-            get { return _vmax; }
-            set { _vmax = value; }
+            get { return _maxVap; }
+            set { _maxVap = value; }
         }
 
         [Description(""), GridCategory("Plots")]
@@ -1277,16 +1278,16 @@ namespace NinjaTrader.Indicator
         [Editor(typeof(PlotColorEditor), typeof(UITypeEditor))]
         public Plot VAHigh
         {
-            get { return _h; }
-            set { _h = value; }
+            get { return _vaHigh; }
+            set { _vaHigh = value; }
         }
 
         [Description(""), GridCategory("Plots")]
         [Editor(typeof(PlotColorEditor), typeof(UITypeEditor))]
         public Plot VALow
         {
-            get { return _l; }
-            set { _l = value; }
+            get { return _vaLow; }
+            set { _vaLow = value; }
         }
 
         [Description(""), GridCategory("Alerts")]
