@@ -394,8 +394,7 @@ namespace NinjaTrader.Indicator
                     }
                 }
 
-                foreach (double item in emptyLevels) {
-                    double emptyPrice = item;
+                foreach (double emptyPrice in emptyLevels) {
                     levels.Remove(emptyPrice);
                 }
 
@@ -420,12 +419,9 @@ namespace NinjaTrader.Indicator
             barsAgo = CurrentBars [0] - ChartControl.LastBarPainted;
             paintEndTime = Times [0] [barsAgo];
 
-            paintStartTime = Times [0] [barsAgo];
             // The start reaches back 10 percent beyond the window so the first bars inside it
             // already have their full history; AddVolume trims the extra on the way.
-            DateTime startTime = Times [0] [barsAgo].AddSeconds(-windowSeconds * 1.1);
-
-            paintStartTime = startTime;
+            paintStartTime = Times [0] [barsAgo].AddSeconds(-windowSeconds * 1.1);
             BuildProfile(paintStartTime, paintEndTime);
             lastPaintedBar = ChartControl.LastBarPainted;
         }
@@ -574,8 +570,8 @@ namespace NinjaTrader.Indicator
                 // levels touch.
                 tickHeight = Math.Abs(yAboveClose - yClose);
 
-                barPen.Width = (float)(tickHeight + 1);
-                maxPen.Width = (float)(tickHeight + 1);
+                barPen.Width = tickHeight + 1;
+                maxPen.Width = tickHeight + 1;
                 GraphicsPath profilePath = new GraphicsPath();
                 GraphicsPath valueAreaPath = new GraphicsPath();
                 bool inValueArea = false;
@@ -786,8 +782,8 @@ namespace NinjaTrader.Indicator
             int dragOrigin;
             bool dragging;
 
-            public MessageFilter(selviNor sub) {
-                root = sub;
+            public MessageFilter(selviNor indicator) {
+                root = indicator;
             }
 
             #region IMessageFilter Members
