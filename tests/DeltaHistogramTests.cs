@@ -7,7 +7,7 @@ using Xunit;
 public class DeltaHistogramTests
 {
 	[Fact]
-	public void Job13_DeltaPerBarByBidAskDividedForFuturesDrawnGreenAndRedOverAZeroLine()
+	public void DeltaPerBarByBidAskDividedForFuturesDrawnGreenAndRedOverAZeroLine()
 	{
 		using (Run run = new Run())
 		{
@@ -31,7 +31,7 @@ public class DeltaHistogramTests
 	}
 
 	[Fact]
-	public void Job14_LimitBreakMarksSignalAndPlaysTheSoundOncePerBar()
+	public void LimitBreakMarksSignalAndPlaysTheSoundOncePerBar()
 	{
 		using (Run run = new Run(instrumentType: InstrumentType.Stock))
 		{

@@ -49,7 +49,7 @@ public class EldeRoTests
 	}
 
 	[Fact]
-	public void Job1_ZoneButtonStartsTheRectangleTool_ArrowCursorEndsTheMode()
+	public void ZoneButtonStartsTheRectangleTool_ArrowCursorEndsTheMode()
 	{
 		using (Run run = Start(new eldeRo()))
 		{
@@ -65,7 +65,7 @@ public class EldeRoTests
 	}
 
 	[Fact]
-	public void Job2_RectangleInZoneMode_BecomesAHiddenVapZone_SnappedToTheTradedRange_ProfilePainted()
+	public void RectangleInZoneMode_BecomesAHiddenVapZone_SnappedToTheTradedRange_ProfilePainted()
 	{
 		using (Run run = Start(new eldeRo { VapColorAlpha = 255, ValueAreaColorAlpha = 255 }))
 		{
@@ -87,7 +87,7 @@ public class EldeRoTests
 	}
 
 	[Fact]
-	public void Job3_ZonesComeAndGoWithTheirRectangles_VapRectanglesListedAtStart_ToolbarItemsRemoved()
+	public void ZonesComeAndGoWithTheirRectangles_VapRectanglesListedAtStart_ToolbarItemsRemoved()
 	{
 		eldeRo ind = new eldeRo { VapColorAlpha = 255 };
 		using (Run run = Start(ind, "VAPold"))

@@ -4,7 +4,7 @@ using Xunit;
 public class EvmeVikTests
 {
 	[Fact]
-	public void Job15_CellShowsTheSettlementPlusDeviationTimesStdNumberOrTheSettlementDate()
+	public void CellShowsTheSettlementPlusDeviationTimesStdNumberOrTheSettlementDate()
 	{
 		using (Run run = new Run())
 		{

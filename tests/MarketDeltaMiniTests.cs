@@ -16,7 +16,7 @@ internal static class Flow
 public class MarketDeltaMiniTests
 {
 	[Fact]
-	public void Job4_BooksTradesBySideAndMovesTheFirstTradeOfANewBar()
+	public void BooksTradesBySideAndMovesTheFirstTradeOfANewBar()
 	{
 		using (Run run = new Run())
 		{
@@ -34,7 +34,7 @@ public class MarketDeltaMiniTests
 	}
 
 	[Fact]
-	public void Job5_QueriesOfTheChildThatTordaVelTakes()
+	public void QueriesOfTheChildThatTordaVelTakes()
 	{
 		using (Run run = TordaVelTests.Start(new tordaVel()))
 		{

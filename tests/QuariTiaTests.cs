@@ -47,7 +47,7 @@ public class QuariTiaTests
 	}
 
 	[Fact]
-	public void Job16_OneProfilePerPeriodDrawnAsBarsOrLineOnEitherSideWithItsValueArea()
+	public void OneProfilePerPeriodDrawnAsBarsOrLineOnEitherSideWithItsValueArea()
 	{
 		using (Run bars = new Run())
 		using (Run line = new Run())
@@ -85,7 +85,7 @@ public class QuariTiaTests
 	}
 
 	[Fact]
-	public void Job17_MarkersCarryTheVpocsAndNakedVpocsAreHighlightedUntilTouched()
+	public void MarkersCarryTheVpocsAndNakedVpocsAreHighlightedUntilTouched()
 	{
 		using (Run run = new Run())
 		{
@@ -102,7 +102,7 @@ public class QuariTiaTests
 	}
 
 	[Fact]
-	public void Job18_ToolbarHidesProfilesTogglesItsMenuHidesBarsAndIsRemovedWithTheIndicator()
+	public void ToolbarHidesProfilesTogglesItsMenuHidesBarsAndIsRemovedWithTheIndicator()
 	{
 		using (Run run = new Run())
 		{
@@ -138,7 +138,7 @@ public class QuariTiaTests
 	}
 
 	[Fact]
-	public void Job19_CrossingTheRunningVpocSoundsOncePerBar()
+	public void CrossingTheRunningVpocSoundsOncePerBar()
 	{
 		using (Run run = new Run())
 		{
@@ -152,7 +152,7 @@ public class QuariTiaTests
 	}
 
 	[Fact]
-	public void Issue5_MarkerAlertFollowsTheShownMarkerPrices()
+	public void MarkerAlertFollowsTheShownMarkerPrices()
 	{
 		using (Run run = new Run())
 		{

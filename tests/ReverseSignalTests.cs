@@ -29,7 +29,7 @@ public class ReverseSignalTests
 	}
 
 	[Fact]
-	public void Job6_CombinedSignal_LongAfterTheBreakdownAndReversalBars_ShortAfterTheMirror_WithSounds()
+	public void CombinedSignal_LongAfterTheBreakdownAndReversalBars_ShortAfterTheMirror_WithSounds()
 	{
 		minonorReverseSignal sig = new minonorReverseSignal { CombinedSig = true, LongSound = "long.wav", ShortSound = "short.wav" };
 		using (Run run = Reversals(sig))
@@ -43,7 +43,7 @@ public class ReverseSignalTests
 	}
 
 	[Fact]
-	public void Job7_SingleSignal_LongOnTheBidDeclineBar_ShortOnTheAskIncreaseBar_WithSounds()
+	public void SingleSignal_LongOnTheBidDeclineBar_ShortOnTheAskIncreaseBar_WithSounds()
 	{
 		minonorReverseSignal sig = new minonorReverseSignal { SingleSig = true, SingleLongSound = "long.wav", SingleShortSound = "short.wav" };
 		using (Run run = Reversals(sig))
@@ -56,7 +56,7 @@ public class ReverseSignalTests
 	}
 
 	[Fact]
-	public void Job8_BlockBounce_StoredBlockLevel_LowWithinBlockWallWithAnImbalance_AllSound_ExpiresAfterBlockTimeout()
+	public void BlockBounce_StoredBlockLevel_LowWithinBlockWallWithAnImbalance_AllSound_ExpiresAfterBlockTimeout()
 	{
 		minonorReverseSignal sig = new minonorReverseSignal { BlockLongSound = "block.wav", AllLongSound = "all.wav" };
 		using (Run run = new Run())
@@ -83,7 +83,7 @@ public class ReverseSignalTests
 	}
 
 	[Fact]
-	public void Job9_PanelDrawsOneRowOfMarkersPerType_ColouredByTypeAndSide()
+	public void PanelDrawsOneRowOfMarkersPerType_ColouredByTypeAndSide()
 	{
 		minonorReverseSignal sig = new minonorReverseSignal
 		{

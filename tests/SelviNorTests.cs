@@ -55,7 +55,7 @@ public class SelviNorTests
 	}
 
 	[Fact]
-	public void Job20_RollingProfileWithValueAreaLowVolumeAndMaxVolumeLine()
+	public void RollingProfileWithValueAreaLowVolumeAndMaxVolumeLine()
 	{
 		using (Run line = new Run())
 		using (Run bars = new Run())
@@ -91,7 +91,7 @@ public class SelviNorTests
 	}
 
 	[Fact]
-	public void Job21_ScrolledBackTheTimerRebuildsTheProfileForTheLastPaintedBar()
+	public void ScrolledBackTheTimerRebuildsTheProfileForTheLastPaintedBar()
 	{
 		using (Run run = new Run())
 		{
@@ -120,7 +120,7 @@ public class SelviNorTests
 	}
 
 	[Fact]
-	public void Job22_DraggingTheProfileResizesItAndTheRightMargin()
+	public void DraggingTheProfileResizesItAndTheRightMargin()
 	{
 		using (Run run = new Run())
 		{
@@ -143,7 +143,7 @@ public class SelviNorTests
 	}
 
 	[Fact]
-	public void Job23_Issue5_CloseCrossingTheLiveMaxVolumePriceSounds()
+	public void CloseCrossingTheLiveMaxVolumePriceSounds()
 	{
 		using (Run run = new Run())
 		{

@@ -38,7 +38,7 @@ public class SettingsTests
 	}
 
 	[Fact]
-	public void Job24_EveryPropertyIsSetThroughItsConverterAndColoursRoundTripAsXmlColor()
+	public void EveryPropertyIsSetThroughItsConverterAndColoursRoundTripAsXmlColor()
 	{
 		int colours = 0, set = 0;
 		foreach (Type type in Types)

@@ -39,7 +39,7 @@ public class TordaVelTests
 	}
 
 	[Fact]
-	public void Job10_BlockZoneFromAClosedBar_DrawnToTheRightEdge_SoundsOnEntry_Expires()
+	public void BlockZoneFromAClosedBar_DrawnToTheRightEdge_SoundsOnEntry_Expires()
 	{
 		tordaVel tv = Narrow();
 		tv.SignalSound = "zone.wav";
@@ -70,7 +70,7 @@ public class TordaVelTests
 	}
 
 	[Fact]
-	public void Job11_StackedImbalanceZone_DrawnAndSounds()
+	public void StackedImbalanceZone_DrawnAndSounds()
 	{
 		tordaVel tv = Narrow();
 		tv.DisplayedSignal = "StackedImbalance";
@@ -87,7 +87,7 @@ public class TordaVelTests
 	}
 
 	[Fact]
-	public void Job12_ToolbarDropDownSwitchesTheDisplayedSignal_RemovedOnTermination()
+	public void ToolbarDropDownSwitchesTheDisplayedSignal_RemovedOnTermination()
 	{
 		tordaVel tv = Narrow();
 		using (Run run = Start(tv))
